@@ -44,6 +44,8 @@ public class Entry_Behavior : Behavior<Entry>
 [ContentProperty("Text")]
 public partial class CharacterConverter : IMarkupExtension<char>
 {
+    public string? Text { get; set; }
+
     /// <summary>
     ///     Method to convert text to char
     /// </summary>

@@ -37,6 +37,8 @@ public class SearchBar_Behavior : Behavior<SearchBar>
 [ContentProperty("Text")]
 public partial class CharacterConverterSearch : IMarkupExtension<char>
 {
+    public string? Text { get; set; }
+
     /// <summary>
     ///     Method to convert text to char
     /// </summary>

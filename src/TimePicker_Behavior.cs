@@ -58,6 +58,8 @@ public class TimePicker_Behavior : Behavior<TimePicker>
 [ContentProperty("Text")]
 public partial class CharacterConverterTimePicker : IMarkupExtension<char>
 {
+    public string? Text { get; set; }
+
     /// <summary>
     ///     Method to convert text to char
     /// </summary>

@@ -1,4 +1,4 @@
-namespace Models.Common
+namespace WelvaNia.Models.Common
 {
     /// <summary>
     /// ERR_OK is zero, and the other values count up in the order they are declared, so inserting a

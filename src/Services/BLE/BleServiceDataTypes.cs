@@ -13,6 +13,15 @@ namespace WelvaNia.Services.BLE
             CONFIGURATION_FILE = 2,
             DIAGNOSTIC_LIST_FILE = 3
         }
+
+        /// <summary>
+        /// First byte of a packet written to the event characteristic.
+        /// </summary>
+        internal enum MessageType : byte
+        {
+            DATETIME_WRITE = 1,
+            EVENT_REMOVE = 2
+        }
         #endregion
     }
 }

@@ -20,6 +20,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Unit = System.Reactive.Unit;
 using static WelvaNia.Services.BLE.BleServiceDataTypes;
 
 namespace WelvaNia.Services.BLE;
@@ -57,23 +58,10 @@ internal partial class BleServiceShiny : IBleServiceShiny
     public FlashingStatus FlashingStatus
     {
 
-        // The getter returns the in-memory value at once and starts a database refresh that
-        // overwrites the field later. A read therefore sees what the previous refresh or set left
-        // behind. A missing stored value resets the field to NOT_FLASHING.
+        // The getter returns the in-memory value; the stored one is read back once, when the
+        // service is created (see the constructor), so a set is never undone by a stale read.
         get
         {
-            _ = Task<Task>.Factory.StartNew(async () =>
-            {
-                FlashingStatus? flashingstatus = await m_databaseService.GetDatabaseObject(nameof(m_flashingStatus), this.m_flashingStatus.GetType()) as FlashingStatus?;
-                if (flashingstatus != null)
-                {
-                    this.m_flashingStatus = (FlashingStatus)flashingstatus;
-                }
-                else
-                {
-                    this.m_flashingStatus = FlashingStatus.NOT_FLASHING;
-                }
-            });
             return m_flashingStatus;
         }
         set
@@ -226,6 +214,20 @@ internal partial class BleServiceShiny : IBleServiceShiny
         this.FlasherMsgSubject = new Subject<string>();
         this.FlasherLEDSubject = new Subject<string>();
         LCSubject = new Subject<FlasherLaunchControlType>();
+        // The status kept from the last run (e.g. FLASHING_PROBLEM) is restored. A missing stored
+        // value resets the field to NOT_FLASHING.
+        _ = Task<Task>.Factory.StartNew(async () =>
+        {
+            FlashingStatus? flashingstatus = await m_databaseService.GetDatabaseObject(nameof(m_flashingStatus), this.m_flashingStatus.GetType()) as FlashingStatus?;
+            if (flashingstatus != null)
+            {
+                this.m_flashingStatus = (FlashingStatus)flashingstatus;
+            }
+            else
+            {
+                this.m_flashingStatus = FlashingStatus.NOT_FLASHING;
+            }
+        });
     }
     /// <summary>
     /// The Shiny ConnectionState is cast to FlasherConnectionStateType, so the numeric values of
@@ -271,7 +273,7 @@ internal partial class BleServiceShiny : IBleServiceShiny
         if (status == AccessState.Available && !InstanceBleManager.IsScanning)
         {
             this.FlasherBleDevices.Clear();
-            var config = new ScanConfig(ServiceUuids: [FlasherUuids.ALL_SERVICES]);
+            var config = new ScanConfig(ServiceUuids: [.. FlasherUuids.ALL_SERVICES]);
             // Results are batched per second, so the device list changes at most once a second.
             this.m_ScanningSubscription = InstanceBleManager
               .Scan(config)
@@ -440,8 +442,8 @@ internal partial class BleServiceShiny : IBleServiceShiny
     /// <returns>Task</returns>
     public async Task DisconnectFromFlasherBleDevice()
     {
-        // The flag is set before the subscriptions are disposed, so any disconnect status still
-        // delivered reports DisconnectRequested.
+        // The flag is set before the subscriptions are disposed; the status subscription goes with
+        // them, so the requested disconnect is reported once the link is closed.
         this.m_bRequestDisconnect = true;
         this.disposeAll?.Dispose();
         CancelationService.CancelAll();
@@ -449,6 +451,7 @@ internal partial class BleServiceShiny : IBleServiceShiny
         // link is closed.
         await Task.Delay(1000);
         this.InstancePeripheral?.CancelConnection();
+        this.FlasherConnectionStateSubject?.OnNext(FlasherConnectionStateType.DisconnectRequested);
         if (this.InstancePeripheral != null) Serilog.Log.Information("FLASHER " + this.InstancePeripheral?.Name + " DISCONNECTED!");
         this.m_NegotiatedMtuSize = 0;
         this.m_FlasherEventCache = "";
@@ -1728,8 +1731,8 @@ internal partial class BleServiceShiny : IBleServiceShiny
 
                 Serilog.Log.Error($"Write MTU and Length");
                 await this.InstancePeripheral
-                    .WriteCharacteristicAsync(FlashServiceLengthCharacteristic, pktSize.ToArray(), true).ConfigureAwait(false)
-                    .WaitAsync(CancelAllToken);  //send file size
+                    .WriteCharacteristicAsync(FlashServiceLengthCharacteristic, pktSize.ToArray(), true)
+                    .WaitAsync(CancelAllToken).ConfigureAwait(false);  //send file size
 
                 // Awaiting the observable returns once the first "OK:MTU" reply has passed through
                 // MtuResponseHandler. TakeUntil includes the matching item and then completes.

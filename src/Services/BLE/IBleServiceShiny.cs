@@ -8,6 +8,7 @@ using WelvaNia.Models.Flasher;
 using Shiny;
 using Shiny.BluetoothLE;
 using static WelvaNia.Services.BLE.BleServiceDataTypes;
+using Unit = System.Reactive.Unit;
 
 namespace WelvaNia.Services.BLE;
 

@@ -2,12 +2,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using _Microsoft.Android.Resource.Designer;
 using WelvaNia.Models;
 using WelvaNia.Models.App;
 using WelvaNia.Models.Backend.API;
-using WelvaNia.Models.Backend.CuTableType;
-using WelvaNia.Models.Base;
+using static WelvaNia.Models.Backend.CuTableType;
 using WelvaNia.Models.Flasher;
 using WelvaNia.Services.BLE;
 using WelvaNia.Services.Public;
@@ -520,8 +518,24 @@ class DiagnosticDataService(IDatabaseService DatabaseService, IBleServiceShiny b
     {
         Log.Debug("BuildDiagnosticFileListForFlasher");
 
+        // The flasher polls each supported item with these parameters; a JSON list of them is
+        // the diagnostic list file.
+        var pollingList = allDiagnosticItems!.Where(x => fullSupportedIDlist.Contains(x.ID))
+                                             .Select(x => new
+                                             {
+                                                 id = x.ID,
+                                                 ecu_type = x.Ecu_type,
+                                                 transmission_type = x.Transmission_Type,
+                                                 dsi = x.DSI,
+                                                 bitshift = x.Bitshift,
+                                                 resp_len = x.Resp_len,
+                                                 mask = x.Mask,
+                                                 bigendian = x.Bigendian,
+                                                 signed = x.Signed
+                                             });
+
         await Task.Delay(1);
-        return null;
+        return System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(pollingList);
     }
 
     private async Task SyncronizeDataLists(List<int> FullSupportedIDList)
