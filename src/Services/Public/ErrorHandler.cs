@@ -60,12 +60,12 @@ internal class ErrorHandler : IErrorHandler
             else
             if (error is FlasherErrorInformationType flashererror)
             {
-                // The range [3..] drops the first three characters of the enum name, and
-                // underscores become spaces, to make a readable message; names shorter than three
-                // characters would throw here.
+                // The range [4..] drops the "ERR_" prefix of the enum name, and underscores become
+                // spaces, to make a readable message; names shorter than four characters would
+                // throw here.
                 Log.Error(flashererror.ToString(), "Flasher Error Occured");
                 if (usernotification)
-                    ErrorMessageEventSubject.OnNext(new ErrorMessageType { ErrorText = "Flasher Connection Fault", ErrorMessage = flashererror.FlasherError.ToString()[3..].Replace("_", " ") });
+                    ErrorMessageEventSubject.OnNext(new ErrorMessageType { ErrorText = "Flasher Connection Fault", ErrorMessage = flashererror.FlasherError.ToString()[4..].Replace("_", " ") });
             }
             else
             if (error is ErrorResponseType serverresponseerror)
