@@ -673,10 +673,8 @@ class DiagnosticDataService(IDatabaseService DatabaseService, IBleServiceShiny b
                 if (item2.ID == item.ID)
                     item_visible = true;
             }
-            // Matching is by ID. Flags are only ever set to true here, so an item hidden earlier
-            // keeps whatever flag it already had.
-            if (item_visible)
-                item.IsVisible = true;
+            // Matching is by ID; an item outside the selection is unmarked, whatever flag it had.
+            item.IsVisible = item_visible;
         }
 
         InitializeDiagnosticItems();
