@@ -1259,7 +1259,7 @@ internal partial class BleServiceShiny : IBleServiceShiny
                     if (!recover)
                     {
                         Serilog.Log.Information("Flashing Problem!");
-                        UIcontrol.ProgressStr = "Flashing Flashing!";
+                        UIcontrol.ProgressStr = "Flashing Problem!";
                     }
                     else
                     {
