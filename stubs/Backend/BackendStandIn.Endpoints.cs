@@ -315,7 +315,6 @@ public sealed partial class BackendStandIn
             else if (recoveryFileId.Length > 0 && recoveryFileId != fileId)
                 return Error("RESCUE_FILE_MISMATCH", $"The recovery configuration names {recoveryFileId}, not {fileId}");
         }
-        m_FileRequests.Add(new StoredFileRequest(call.Serial, fileId, rescue, (JsonObject)call.Body.DeepClone()));
 
         if (m_Data[rescue ? "rescue_files" : "files"]?[fileId] is not JsonObject file)
             return Error("FILE_NOT_FOUND", $"Unknown {(rescue ? "rescue " : "")}file {fileId}");

@@ -24,9 +24,6 @@ public sealed record StoredBackup(string Flasher, string Vin, string BackupData,
 /// <summary>An app log the app uploaded (UploadAppLogFile), as received.</summary>
 public sealed record StoredLogUpload(string Flasher, string Date, string Content, DateTimeOffset Received);
 
-/// <summary>A request for a flash or rescue file, with the body as the app sent it.</summary>
-public sealed record StoredFileRequest(string Flasher, string FileId, bool Rescue, JsonObject Request);
-
 /// <summary>A message that went over the debug console websocket (its JSON text as relayed).</summary>
 public sealed record ConsoleMessage(string SessionKey, string Json);
 
@@ -43,7 +40,6 @@ public sealed partial class BackendStandIn : IAsyncDisposable
     private readonly List<StoredEvent> m_Events = new();
     private readonly List<StoredBackup> m_Backups = new();
     private readonly List<StoredLogUpload> m_LogUploads = new();
-    private readonly List<StoredFileRequest> m_FileRequests = new();
     private readonly Dictionary<string, List<string>> m_ConsoleLines = new();
     private readonly Dictionary<string, Queue<string>> m_ConsoleCommands = new();
     private readonly List<ConsoleMessage> m_ConsoleMessages = new();
@@ -120,8 +116,6 @@ public sealed partial class BackendStandIn : IAsyncDisposable
     public IReadOnlyList<StoredBackup> Backups { get { lock (m_Lock) return m_Backups.ToList(); } }
 
     public IReadOnlyList<StoredLogUpload> LogUploads { get { lock (m_Lock) return m_LogUploads.ToList(); } }
-
-    public IReadOnlyList<StoredFileRequest> FileRequests { get { lock (m_Lock) return m_FileRequests.ToList(); } }
 
     /// <summary>Every message relayed over the console websocket, and those sent by <see cref="SendConsoleMessageAsync"/>.</summary>
     public IReadOnlyList<ConsoleMessage> ConsoleMessages { get { lock (m_Lock) return m_ConsoleMessages.ToList(); } }

@@ -87,8 +87,7 @@ public sealed class SimulatedFlasher : GattDevice
     readonly List<string> commands = [], consoleCommands = [], canRequests = [], launchControlWrites = [];
     readonly List<CommonEventDataType> removedEvents = [];
     readonly Dictionary<int, Timer> broadcastTimers = [];
-    readonly List<int> broadcastRegistrations = [];
-    int heartbeats, reboots, scans, flashes, firmwareUpdates, fileUploads;
+    int reboots, scans, flashes;
     byte[]? lastFlashedFile, firmwareImage;
 
     // Flash-service transfer in progress.
@@ -100,7 +99,7 @@ public sealed class SimulatedFlasher : GattDevice
     enum FirmwareLayout { LengthPrefixed, Raw, Numbered }
     FirmwareLayout firmwareLayout;
     byte[]? firmwareBuffer;
-    int firmwareReceived, firmwarePacketSize, nextBlock, ignoredBlocks;
+    int firmwareReceived, firmwarePacketSize, nextBlock;
 
     internal SimulatedFlasher(SimData.Flasher definition, SimData data)
         : base($"flasher:{definition.Serial}:{Interlocked.Increment(ref instances)}", Gatt())
@@ -232,8 +231,6 @@ public sealed class SimulatedFlasher : GattDevice
     public void ClearStoredFullId() => StoredFullId = new JsonObject { ["vin"] = "", ["cu"] = null }.ToJsonString();
 
     public int LedBrightness { get { lock (gate) return ledBrightness; } set { lock (gate) ledBrightness = value; } }
-    public string LedText { get { lock (gate) return ledText; } }
-    public string LastMessage { get { lock (gate) return lastMessage; } }
     public SimLaunchControl LaunchControl { get { lock (gate) return launchControl; } set { lock (gate) launchControl = value; } }
     public bool RecoveryPending { get { lock (gate) return recoveryPending; } set { lock (gate) recoveryPending = value; } }
     public string AboMask { get { lock (gate) return aboMask; } }
@@ -244,14 +241,9 @@ public sealed class SimulatedFlasher : GattDevice
     /// <summary>Each CAN request as written (JSON), broadcast registrations included.</summary>
     public IReadOnlyList<string> CanRequests { get { lock (gate) return canRequests.ToArray(); } }
     public IReadOnlyList<string> LaunchControlWrites { get { lock (gate) return launchControlWrites.ToArray(); } }
-    public IReadOnlyList<int> BroadcastRegistrations { get { lock (gate) return broadcastRegistrations.ToArray(); } }
-    public int HeartbeatCount { get { lock (gate) return heartbeats; } }
     public int RebootCount { get { lock (gate) return reboots; } }
     public int ScanCount { get { lock (gate) return scans; } }
     public int FlashCount { get { lock (gate) return flashes; } }
-    public int FileUploadCount { get { lock (gate) return fileUploads; } }
-    public int FirmwareUpdateCount { get { lock (gate) return firmwareUpdates; } }
-    public int IgnoredFirmwareBlocks { get { lock (gate) return ignoredBlocks; } }
 
     /// <summary>Restarts: the link drops, the state starts again at "idle"; it stays in range.</summary>
     public void Reboot()
@@ -348,8 +340,6 @@ public sealed class SimulatedFlasher : GattDevice
             LedBrightness = brightness;
         else if (command == "sfReboot!")
             Later(200, Reboot);
-        else if (command == "heartbeat!")
-            lock (gate) heartbeats++;
         else if (command == "fcReset")
             RecoveryPending = false;
         else if (command.StartsWith("dcRdDTC:"))
@@ -572,7 +562,6 @@ public sealed class SimulatedFlasher : GattDevice
     {
         lock (gate)
         {
-            broadcastRegistrations.Add(address);
             if (!IsConnected || broadcastTimers.ContainsKey(address) || !Vehicle.Broadcasts.TryGetValue(address, out var payload)) return;
             int counter = -1;
             broadcastTimers[address] = new Timer(_ =>
@@ -664,7 +653,6 @@ public sealed class SimulatedFlasher : GattDevice
         if (transferBuffer == null) return;
         files[transferType] = transferBuffer;
         transferBuffer = null;
-        fileUploads++;
     }
 
     // ---------------------------------------------------------------- updater service (firmware)
@@ -732,10 +720,7 @@ public sealed class SimulatedFlasher : GattDevice
                     if (data.Length < 2) return;
                     int block = data[0] << 8 | data[1];
                     if (block != nextBlock)
-                    {
-                        ignoredBlocks++;
                         return;
-                    }
                     if (loseBlock == block)
                     {
                         loseBlock = null;
@@ -778,7 +763,6 @@ public sealed class SimulatedFlasher : GattDevice
             return;
         }
         var version = Encoding.ASCII.GetString(image, prefix.Length, end - prefix.Length).Trim();
-        lock (gate) firmwareUpdates++;
         Later(1000, () =>
         {
             FirmwareVersion = version;

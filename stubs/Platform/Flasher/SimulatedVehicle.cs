@@ -90,7 +90,6 @@ public sealed class SimulatedVehicle
     /// <summary>The stored fault codes.</summary>
     public IReadOnlyList<string> Dtcs { get { lock (gate) return dtcs.ToArray(); } }
 
-    public void SetDtcs(params string[] codes) { lock (gate) { dtcs.Clear(); dtcs.AddRange(codes); } }
 
     bool HasProtocol(string protocol) => ControlUnits.Any(c => c.Protocol.Equals(protocol, StringComparison.OrdinalIgnoreCase));
 

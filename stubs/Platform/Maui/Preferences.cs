@@ -9,66 +9,15 @@ using System.Text.Json.Nodes;
 
 public static class Preferences
 {
-    public const string FileName = "preferences.json";
-
     static readonly object Gate = new();
 
     public static string Get(string key, string defaultValue) => Read(key, defaultValue);
 
     public static bool Get(string key, bool defaultValue) => Read(key, defaultValue);
 
-    public static int Get(string key, int defaultValue) => Read(key, defaultValue);
-
-    public static double Get(string key, double defaultValue) => Read(key, defaultValue);
-
-    /// <summary>
-    /// As on the phone, setting a null string removes the key.
-    /// </summary>
-    public static void Set(string key, string value)
-    {
-        if (value is null)
-        {
-            Remove(key);
-            return;
-        }
-
-        Write(key, JsonValue.Create(value));
-    }
+    public static void Set(string key, string value) => Write(key, JsonValue.Create(value));
 
     public static void Set(string key, bool value) => Write(key, JsonValue.Create(value));
-
-    public static void Set(string key, int value) => Write(key, JsonValue.Create(value));
-
-    public static void Set(string key, double value) => Write(key, JsonValue.Create(value));
-
-    public static bool ContainsKey(string key)
-    {
-        lock (Gate)
-        {
-            return Load(FilePath()).ContainsKey(key);
-        }
-    }
-
-    public static void Remove(string key)
-    {
-        lock (Gate)
-        {
-            var path = FilePath();
-            var values = Load(path);
-            if (values.Remove(key))
-            {
-                Save(path, values);
-            }
-        }
-    }
-
-    public static void Clear()
-    {
-        lock (Gate)
-        {
-            Save(FilePath(), new JsonObject());
-        }
-    }
 
     // The file is read on every call: the app data folder may change between app starts (tests
     // set FLASHERAPP_DATA anew) or be cleaned, and the values are few and read seldom.
@@ -100,7 +49,7 @@ public static class Preferences
         }
     }
 
-    static string FilePath() => Path.Combine(FileSystem.AppDataDirectory, FileName);
+    static string FilePath() => Path.Combine(FileSystem.AppDataDirectory, "preferences.json");
 
     static JsonObject Load(string path)
     {
