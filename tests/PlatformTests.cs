@@ -218,8 +218,6 @@ public class PlatformTests
     {
         await using var session = await AppSession.StartAsync(withBackend: false);
         var db = session.App.Services.GetRequiredService<IDatabaseService>();
-        // The table is made in the background; then a missing key gives null.
-        await AppSession.Until(() => db.GetDatabaseObject("missing", typeof(string)).ContinueWith(t => t.IsCompletedSuccessfully && t.Result is null).Result);
 
         await db.SaveObject("key", "first");
         await db.SaveObject("key", "second");
@@ -233,6 +231,14 @@ public class PlatformTests
 
         await db.DbgDeleteAll();
         Assert.Null(await db.GetDatabaseObject("key", typeof(int)));
+
+        // A fresh install: the table is in the file as soon as the app hands out the database
+        // service, so a save made at once can't run before it.
+        Environment.SetEnvironmentVariable("FLASHERAPP_DATA", Directory.CreateTempSubdirectory("flasherapp-test").FullName);
+        await using var freshInstall = MauiProgram.CreateMauiApp();
+        freshInstall.Services.GetRequiredService<IDatabaseService>();
+        using var file = new SQLite.SQLiteConnection(DatabaseService.DatabasePath) { BusyTimeout = TimeSpan.Zero };
+        Assert.NotEmpty(file.GetTableInfo(nameof(DatabaseObject)));
     }
 
     [Fact]

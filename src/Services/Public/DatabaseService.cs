@@ -31,9 +31,8 @@ internal class DatabaseService : IDatabaseService
 
     public DatabaseService()
     {
-        // Table creation is fire-and-forget; a call made straight after construction may run
-        // before the table exists.
-        Task.Factory.StartNew(async () => await Database.CreateTableAsync<DatabaseObject>());
+        // The table is created before the constructor returns, so no call can run before it exists.
+        Database.CreateTableAsync<DatabaseObject>().GetAwaiter().GetResult();
     }
 
     /// <summary>
