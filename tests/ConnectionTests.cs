@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using FlasherSimulator;
 using Microsoft.Extensions.DependencyInjection;
+using Serilog;
+using Serilog.Events;
 using Shiny;
 using Shiny.BluetoothLE;
 using WelvaNia.Models;
@@ -136,6 +138,31 @@ public class ConnectionTests
     }
 
     [Fact]
+    public async Task AConnectDropsThePreviousConnectionsSubscriptions()
+    {
+        await using var session = await AppSession.StartAsync();
+        var flasher = FlasherSimulation.Get("CS1001");
+        int lost = 0, states = 0;
+        session.Flasher.FlasherConnectionLost += (_, _) => Interlocked.Increment(ref lost);
+        session.Flasher.FlasherStateSubject.Subscribe(_ => Interlocked.Increment(ref states));
+
+        await session.ConnectAsync();
+        FlasherSimulation.RemoveFromRange(flasher);
+        await AppSession.Until(() => lost == 1);
+        await session.ConnectAsync();
+        // Again over the open link: each state change is still notified once.
+        await session.ConnectAsync();
+        states = 0;
+        flasher.SetState("online", true, 30);
+        await AppSession.Until(() => states >= 1);
+
+        FlasherSimulation.RemoveFromRange(flasher);
+        await AppSession.Until(() => lost >= 2);
+        await Task.Delay(300);
+        Assert.Equal((2, 1), (lost, states));
+    }
+
+    [Fact]
     public async Task RebootDropsTheLink()
     {
         await using var session = await AppSession.StartAsync();
@@ -169,40 +196,48 @@ public class ConnectionTests
         await using var session = await AppSession.StartAsync();
         var flasher = FlasherSimulation.Get("CS1001");
         void Offer(bool offered) => session.Backend!.Update(d => d["flashers"]!["CS1001"]!["response"]!["adjustable_launch_control"] = offered);
-        Offer(false);
-        await session.ConnectAsync();
-        session.Flasher.SetLaunchControl(4000, 200);
-
-        Offer(true);
         await session.ConnectAsync();
         var read = await session.Flasher.GetLaunchControl();
         Assert.Equal((LCState.lcOK, 3000, 150, 2, 0x1234), (read.LCState, read.RPM, read.Boost, read.Trac, read.Token));
         session.Flasher.SetLaunchControl(4500, 250);
+        await AppSession.Until(() => flasher.LaunchControlWrites.Count == 1);
 
-        await AppSession.Until(() => flasher.LaunchControlWrites.Count != 0);
-        // Only the request made while launch control was offered reached the flasher.
-        Assert.Equal(["01,1194,00FA,02,1234"], flasher.LaunchControlWrites);
+        // After a lost link and a reconnect, a request is written once.
+        FlasherSimulation.RemoveFromRange(flasher);
+        await session.ConnectAsync();
+        session.Flasher.SetLaunchControl(3300, 140);
+        await AppSession.Until(() => flasher.LaunchControlWrites.Count >= 2);
+
+        // Connected where launch control isn't offered, a request goes nowhere.
+        Offer(false);
+        await session.ConnectAsync();
+        session.Flasher.SetLaunchControl(4000, 200);
+        await Task.Delay(500);
+        Assert.Equal(["01,1194,00FA,02,1234", "01,0CE4,008C,02,1234"], flasher.LaunchControlWrites);
     }
 
     [Fact]
     public async Task CustomCanMessagesGetTheirAnswersAndBroadcastsAreFiltered()
     {
         await using var session = await AppSession.StartAsync();
+        // Without a flasher the call fails, and the log keeps its level.
+        Assert.Null((await session.Flasher.SendCustomCANMessage(0x7E0, [0x22, 0x12, 0x34], 0x7E8, true)).RxData);
+        Assert.True(Log.IsEnabled(LogEventLevel.Information));
         await session.ConnectAsync();
 
         var answer = await session.Flasher.SendCustomCANMessage(0x7E0, [0x22, 0x12, 0x34], 0x7E8, true);
         Assert.Equal([0x62, 0x12, 0x34, 0x00, 0x96], answer.RxData!);
-
-        var clock = Stopwatch.StartNew();
-        var silent = await session.Flasher.SendCustomCANMessage(0x7E5, [0x22, 0x12, 0x34], 0x7ED, true, timeout_ms: 400);
-        Assert.InRange(clock.ElapsedMilliseconds, 380, 5000);
-        Assert.Null(silent.RxData);
 
         var frames = new List<FlasherCustomCanMessageResponse>();
         var other = 0;
         using var wanted = session.Flasher.SubscribeCANBroadcast(0x3E9).Subscribe(f => { lock (frames) frames.Add(f); });
         using var unwanted = session.Flasher.SubscribeCANBroadcast(0x3EA).Subscribe(_ => Interlocked.Increment(ref other));
         await AppSession.Until(() => { lock (frames) return frames.Count >= 3 && Volatile.Read(ref other) >= 3; });
+        // A silent target gives the empty response, though other addresses' frames arrive meanwhile.
+        var clock = Stopwatch.StartNew();
+        var silent = await session.Flasher.SendCustomCANMessage(0x7E5, [0x22, 0x12, 0x34], 0x7ED, true, timeout_ms: 400);
+        Assert.InRange(clock.ElapsedMilliseconds, 380, 5000);
+        Assert.Null(silent.RxData);
         lock (frames)
             Assert.All(frames, f => Assert.Equal((0x3E9, 0x12, 0x34), (f.RxAddr, f.RxData![1], f.RxData[2])));
     }

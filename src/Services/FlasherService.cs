@@ -227,8 +227,7 @@ internal class FlasherService : IFlasherService
         await bleService.SetNotifyMessages(true);
         await bleService.SetNotifyLED(true);
         await bleService.SetNotifyEvents(true);
-        if (FlasherConfiguration.AdjustableLaunchControlAvailable)
-            bleService.SetNotifyLaunchControl(true);
+        bleService.SetNotifyLaunchControl(FlasherConfiguration.AdjustableLaunchControlAvailable);
         if (FlasherConfiguration.BluetoothDebugActive && !string.IsNullOrEmpty(FlasherConfiguration.BTConsoleUrl))
             await StartDebugConsole(FlasherConfiguration.BTConsoleUrl, FlasherConfiguration.BTConsoleSessionKey ?? string.Empty);
     }

@@ -92,6 +92,8 @@ internal partial class BleServiceShiny : IBleServiceShiny
     private IDisposable? m_FIDCharacteristicSubscription;
     private IDisposable? m_MsgCharacteristicSubscription;
     private IDisposable? m_LEDCharacteristicSubscription;
+    private IDisposable? m_ConnectionStatusSubscription;
+    private IDisposable? m_LaunchControlSubscription;
     private string m_FlasherEventCache = String.Empty;
     private Subject<FlasherLaunchControlType> LCSubject;
     private CompositeDisposable disposeAll;
@@ -376,7 +378,8 @@ internal partial class BleServiceShiny : IBleServiceShiny
         // The flag is reset before the status subscription exists, so a disconnect from an earlier
         // session is not carried over.
         this.m_bRequestDisconnect = false;
-        this.InstancePeripheral.WhenStatusChanged().Subscribe(this.ConnectionState_Changed).DisposedBy(this.disposeAll);
+        this.m_ConnectionStatusSubscription?.Dispose();
+        this.m_ConnectionStatusSubscription = this.InstancePeripheral.WhenStatusChanged().Subscribe(this.ConnectionState_Changed).DisposedBy(this.disposeAll);
         this.m_BleVersion = FlasherBleDevice.BleVersion;
         Serilog.Log.Debug("Discover BLE Services");
         await this.InstancePeripheral.GetServicesAsync();
@@ -1348,6 +1351,7 @@ internal partial class BleServiceShiny : IBleServiceShiny
                 if (bOn)
                 {
                     Serilog.Log.Debug("Enable Notifcations FORCE/ABO");
+                    this.m_AboCharacteristicSubscription?.Dispose();
                     this.m_AboCharacteristicSubscription = this.InstancePeripheral.NotifyCharacteristic(charactorisitc, true).Subscribe((bleCharacteristicResult) =>
                     {
                         // The first and last byte are dropped before parsing, so the JSON payload
@@ -1430,9 +1434,11 @@ internal partial class BleServiceShiny : IBleServiceShiny
     public void SetNotifyLaunchControl(bool bOn)
     {
         // Throttle sends only the last launch-control request after 100 ms of quiet. Each call
-        // adds another subscription to LCSubject, so repeated calls send each request once per
-        // call. bOn is not read.
-        this.LCSubject.Throttle(TimeSpan.FromMilliseconds(100)).Subscribe(async (data) =>
+        // replaces the one subscription to LCSubject, which exists only while bOn is true.
+        this.m_LaunchControlSubscription?.Dispose();
+        if (!bOn)
+            return;
+        this.m_LaunchControlSubscription = this.LCSubject.Throttle(TimeSpan.FromMilliseconds(100)).Subscribe(async (data) =>
         {
             var LCCharacteristic = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.LAUNCH_CTRL_SETTINGS_CHARACTERISTIC);
             var curLC = await GetLaunchControl();
@@ -1901,8 +1907,7 @@ internal partial class BleServiceShiny : IBleServiceShiny
                             notifiedbytes.Insert(bleCharacteristicResult.Data.Length - 1, 125);
                         }
                         string strMsgResult = Encoding.Default.GetString([.. notifiedbytes]).Trim('\0').Trim();
-                        MsgResponse = JsonSerializer.Deserialize<FlasherCustomCanMessageResponse>(strMsgResult);
-                        return MsgResponse;
+                        return JsonSerializer.Deserialize<FlasherCustomCanMessageResponse>(strMsgResult);
                     })
                  .Where(resp => resp.RxAddr == msg.RxAddr)
                  .Take(1)
@@ -1913,7 +1918,7 @@ internal partial class BleServiceShiny : IBleServiceShiny
                  }, err =>
                  {
                      // A timeout or error also completes done, so the caller never waits longer
-                     // than timeout_ms. MsgResponse then keeps its earlier value.
+                     // than timeout_ms. MsgResponse then stays the empty response.
                      done.SetResult();
                  }, () => done.SetResult());
 
@@ -1938,6 +1943,7 @@ internal partial class BleServiceShiny : IBleServiceShiny
         catch (Exception ex)
         {
             Serilog.Log.Error(ex, "Exception occured during Send Custom CanMessage");
+            FlasherServiceProvider.SetLoggingLevel(LogEventLevel.Debug);
         }
         return MsgResponse;
     }
