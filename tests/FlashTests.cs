@@ -177,12 +177,15 @@ public class FlashTests
     public async Task FirmwarePacketLayoutsDeliverTheImageAndAFailingLinkIsReported()
     {
         await using var session = await AppSession.StartAsync();
-        var image = session.Backend!.GetFirmwareImage("1.16");
+        // 6,475 bytes: with 500-byte packets, 499 bytes are left for the last two packets of BLE 15.
+        session.Backend!.Update(d => d["firmware"]!["images"]!["1.16"]!["length"] = 6475 - "FWIMG:1.16\n".Length);
+        var image = session.Backend.GetFirmwareImage("1.16")!;
+        Assert.Equal(6475, image.Length);
         foreach (var ble in new[] { 9, 12, 15 })
         {
             var flasher = FlasherSimulation.PlaceInRange("CodeShooter CS1004", "CS1004", "1.12", ble);
             if (ble == 15)
-                flasher.LoseFirmwareBlock = 12;
+                flasher.LoseFirmwareBlock = 6;
             Assert.Equal(FlasherErrorType.ERR_OUTDATED_FIRMWARE, await session.ConnectAsync("CS1004"));
             await session.Flasher.ExecuteFirmwareUpdate(new ProgressRecorder());
             Assert.True(image.AsSpan().SequenceEqual(flasher.FirmwareImage), $"BLE {ble}");

@@ -900,11 +900,11 @@ internal partial class BleServiceShiny : IBleServiceShiny
                         .ConfigureAwait(false);
 
                     int s32Remaining = s32FileLength - s32BytesSent;
-                    // Once fewer than a full packet of bytes is left, the buffer is shrunk so the
-                    // last write carries only real data plus the version's prefix. With 1200 bytes
-                    // and 500-byte packets (versions 10 to 14), 200 bytes remain after two writes,
-                    // so the last packet is 200 bytes.
-                    if (s32Remaining > 0 && s32Remaining < s32PacketSize)
+                    // Once fewer bytes are left than one packet carries (its size less the
+                    // version's prefix), the buffer is shrunk so the last write carries only real
+                    // data plus the prefix. With 1200 bytes and 500-byte packets (versions 10 to
+                    // 14), 200 bytes remain after two writes, so the last packet is 200 bytes.
+                    if (s32Remaining > 0 && s32Remaining < s32PacketSize - (this.m_BleVersion <= 9 ? 1 : this.m_BleVersion >= 15 ? 2 : 0))
                     {
                         Serilog.Log.Error($"Last Firmware Block Pos:{s32BytesSent} Remaining:{s32Remaining}");
                         if (this.m_BleVersion > 9 && this.m_BleVersion <= 14)

@@ -706,7 +706,8 @@ public sealed class SimulatedFlasher : GattDevice
         byte[]? image = null;
         lock (gate)
         {
-            if (firmwareBuffer == null) return;
+            // A packet longer than the size announced in the header is refused (dropped).
+            if (firmwareBuffer == null || data.Length > firmwarePacketSize) return;
             switch (firmwareLayout)
             {
                 case FirmwareLayout.LengthPrefixed:
