@@ -125,8 +125,15 @@ public class LogTests
         sim.SendDebugLine("idle");
         await AppSession.Until(() => sim.ConsoleCommands.Contains("queued"));
 
+        // Another flasher connected without a disconnect has a console of its own; the first one's closes.
+        backend.Update(data => data["flashers"]!["CS1001"]!["response"]!["bt_debug"] = true);
+        Assert.Equal(FlasherErrorType.ERR_OK, await session.ConnectAsync("CS1001"));
+        await AppSession.Until(() => backend.ConsoleClientCount(sessionKey) == 0 && backend.ConsoleClientCount("sess-CS1001") == 1);
+        FlasherSimulation.Get("CS1001").SendDebugLine("second flasher");
+        await AppSession.Until(() => backend.ConsoleMessages.Any(message => message.SessionKey == "sess-CS1001" && message.Json.Contains("second flasher")));
+
         await session.Flasher.DisconnectFromFlasherBleDevice();
-        await AppSession.Until(() => backend.ConsoleClientCount(sessionKey) == 0);
+        await AppSession.Until(() => backend.ConsoleClientCount("sess-CS1001") == 0);
         Assert.Empty(session.Errors);
     }
 

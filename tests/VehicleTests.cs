@@ -50,6 +50,18 @@ public class VehicleTests
         int scans = sim.ScanCount;
         await flasher.ScanForControlUnits();
         await AppSession.Until(() => sim.ScanCount == scans + 1);
+
+        // A vehicle the backend doesn't know: its error is shown and nothing of the previous one stays.
+        var changed = false;
+        flasher.SpecialFunctionListChanged += (_, _) => changed = true;
+        session.Backend!.Update(data => data["vehicles"]![0]!["vin"] = "SIMVIN0UNKNOWN002");
+        await flasher.ReadFullIdData();
+        Assert.NotEmpty(session.Errors);
+        Assert.Equal(Vin, flasher.FullIdData.Vin);
+        Assert.Null(flasher.VehicleConfig.VIN);
+        Assert.Empty(flasher.FileLists);
+        Assert.Empty(flasher.Special_func_list);
+        Assert.True(changed);
     }
 
     [Fact]

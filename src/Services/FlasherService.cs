@@ -256,6 +256,7 @@ internal class FlasherService : IFlasherService
     private async Task StartDebugConsole(string consoleUrl, string sessionKey)
     {
         await btDebugWebsocketClient.ConnectToWebsocket(new Uri(consoleUrl));
+        session.Add(Disposable.Create(btDebugWebsocketClient.DisconnectWebsocket));
         session.Add(btDebugWebsocketClient.WSReceiveObservable()
             .Subscribe(command => _ = SendConsoleCommand(command), ex => Log.Error(ex, "Debug console websocket closed")));
         // One line at a time: a websocket takes one send at a time.
@@ -356,12 +357,12 @@ internal class FlasherService : IFlasherService
 
             var vehicle = await Backend(backendService.GetFullId(Serial, UUID, FullIdData?.Vin ?? string.Empty, controlUnits.FirstOrDefault()?.ControllerType ?? string.Empty),
                                         reply => reply.ErrorResponse);
-            if (!vehicle.Item1)
-                return;
-            VehicleConfig = vehicle.Item2;
+            // A vehicle the backend doesn't know gets an empty configuration, no files and no
+            // special functions, so nothing of the previous vehicle is offered for it.
+            VehicleConfig = vehicle.Item1 ? vehicle.Item2 : new VehicleConfigResponseType();
 
             var fileLists = new List<FlasherFileListResponse>();
-            foreach (var controlUnit in controlUnits)
+            foreach (var controlUnit in vehicle.Item1 ? controlUnits : [])
             {
                 var fileList = await Backend(backendService.GetFlasherFileList(Serial, UUID, AppVersion, controlUnit), reply => reply.ErrorResponse);
                 if (fileList.Item1)
@@ -369,7 +370,7 @@ internal class FlasherService : IFlasherService
             }
             FileLists = fileLists;
 
-            if (controlUnits.Count != 0)
+            if (vehicle.Item1 && controlUnits.Count != 0)
                 await ReadDatalogTable(controlUnits[0]);
 
             vehicleConfigSubject.OnNext(VehicleConfig);
