@@ -5,6 +5,7 @@ using Android;
 using FlasherSimulator;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Devices;
+using Shiny.BluetoothLE;
 using WelvaNia;
 using WelvaNia.Models;
 using WelvaNia.Models.Backend.API;
@@ -155,6 +156,10 @@ public class PlatformTests
 
             Permissions.GrantedAndroidPermissions.Remove(Manifest.Permission.AccessFineLocation);
             Permissions.UserDeniesRequests = true;
+            // Refused: the scan shows the Bluetooth error and doesn't start.
+            await session.Flasher.StartScanning();
+            Assert.Equal("Please check if bluetooth is enabled", (await session.ErrorShown("Bluetooth error")).ErrorMessage);
+            Assert.False(session.App.Services.GetRequiredService<IBleManager>().IsScanning);
             Assert.Equal(PermissionStatus.Denied, await permissions.CheckBluetoothPermissions());
             Assert.Equal(PermissionStatus.Denied, await permissions.RequestBluetoothPermissions());
             Permissions.UserDeniesRequests = false;

@@ -276,7 +276,13 @@ public sealed class BleManager : IBleManager, IDisposable
 
     public bool IsScanning => Volatile.Read(ref scans) > 0;
 
-    public IObservable<AccessState> RequestAccess() => Observable.Defer(() => Observable.Return(BleRadio.AdapterState));
+    /// <summary>
+    /// Denied while a Bluetooth permission that the app asks for (BlePermissionsService) is not
+    /// granted, as the library answers on the phone; else the adapter's state.
+    /// </summary>
+    public IObservable<AccessState> RequestAccess() => Observable.FromAsync(async () =>
+        await Microsoft.Maui.ApplicationModel.Permissions.CheckStatusAsync<WelvaNia.BlePermissionsService>() == PermissionStatus.Granted
+            ? BleRadio.AdapterState : AccessState.Denied);
 
     /// <summary>Reports every device in range that advertises one of the asked services, every 300 ms.</summary>
     public IObservable<ScanResult> Scan(ScanConfig? config = null) => Observable.Create<ScanResult>(observer =>

@@ -10,7 +10,9 @@ public enum AccessState
 {
     Unknown = 0,
     Disabled = 1,
-    Available = 2
+    Available = 2,
+    /// <summary>The user has not granted the permissions the feature needs.</summary>
+    Denied = 3
 }
 
 public static class ShinyExtensions
