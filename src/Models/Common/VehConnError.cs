@@ -1,4 +1,4 @@
-namespace WelvaNia.Models.Common
+namespace Models.Common
 {
     /// <summary>
     /// ERR_OK is zero, and the other values count up in the order they are declared, so inserting a

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using WelvaNia.Models;
 using WelvaNia.Models.App;
 using WelvaNia.Models.Backend.API;
-using static WelvaNia.Models.Backend.CuTableType;
 using WelvaNia.Models.Flasher;
 using WelvaNia.Services.BLE;
 using WelvaNia.Services.Public;
