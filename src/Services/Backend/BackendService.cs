@@ -30,12 +30,6 @@ internal class BackendService : IBackendService
     /// </summary>
     internal const string AuthenticationHeader = "X-Auth-Key";
 
-    /// <summary>
-    /// Separator of the fault codes in the one string that <see cref="GetDtcDescription"/> sends,
-    /// e.g. "P0101,P0300,U1234".
-    /// </summary>
-    internal const string DtcSeparator = ",";
-
     // Endpoint paths, relative to the base address. The backend stand-in (stubs/Backend) serves
     // the same paths.
     internal const string PathServerStatus = "/api/v1/status";
@@ -193,7 +187,7 @@ internal class BackendService : IBackendService
     }
 
     /// <summary>
-    /// stDTClist holds the codes joined by <see cref="DtcSeparator"/>.
+    /// stDTClist holds the codes joined by commas, e.g. "P0101,P0300,U1234".
     /// </summary>
     public Task<Tuple<bool, BackendDTCListResponsetype>> GetDtcDescription(string strFlasherNumber, string strUUID, string strApplicationVersion, string strFlasherVin, string stDTClist)
     {

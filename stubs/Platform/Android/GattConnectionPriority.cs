@@ -7,5 +7,4 @@ public enum GattConnectionPriority
 {
     Balanced = 0,
     High = 1,
-    LowPower = 2,
 }

@@ -72,11 +72,6 @@ public static class FlasherSimulation
         set { EnsureStarted(); BleRadio.AdapterState = value; }
     }
 
-    /// <summary>Every flasher known to the simulation, in range or not.</summary>
-    public static IReadOnlyList<SimulatedFlasher> Flashers { get { EnsureStarted(); lock (gate) return flashers.Values.ToArray(); } }
-
-    public static IReadOnlyList<SimulatedFlasher> InRange => BleRadio.InRange.OfType<SimulatedFlasher>().ToArray();
-
     /// <summary>A flasher by serial number (from the data file or placed by a test).</summary>
     public static SimulatedFlasher Get(string serial)
     {
@@ -123,8 +118,6 @@ public static class FlasherSimulation
     }
 
     /// <summary>Takes a flasher out of range; its link drops.</summary>
-    public static void RemoveFromRange(string serial) => RemoveFromRange(Get(serial));
-
     public static void RemoveFromRange(SimulatedFlasher flasher) => BleRadio.Remove(flasher);
 
     static string LoadDataText()

@@ -80,10 +80,8 @@ public sealed class SimulatedFlasher : GattDevice
     readonly List<CommonEventDataType> events;
     readonly List<(uint Id, ushort Sub)> pendingEvents = [];
     bool eventPumpRunning;
-    long? clockOffsetSeconds;
     bool recoveryPending, failNextFlash;
     int? loseBlock;
-    string aboMask = "", forceMask = "";
     readonly List<string> commands = [], consoleCommands = [], canRequests = [], launchControlWrites = [];
     readonly List<CommonEventDataType> removedEvents = [];
     readonly Dictionary<int, Timer> broadcastTimers = [];
@@ -131,9 +129,9 @@ public sealed class SimulatedFlasher : GattDevice
         set { lock (gate) firmware = value; }
     }
 
-    /// <summary>Advertised: name, service UUIDs, and the BLE version as the manufacturer data's first byte.</summary>
+    /// <summary>Advertised: name, and the BLE version as the manufacturer data's first byte.</summary>
     public override AdvertisementData Advertisement =>
-        new(Name, [.. ServiceUuids], new ManufacturerData(0xFFFF, [(byte)BleVersion]));
+        new(Name, new ManufacturerData([(byte)BleVersion]));
 
     // ---------------------------------------------------------------- what tests set and read
 
@@ -145,9 +143,6 @@ public sealed class SimulatedFlasher : GattDevice
     public bool FailNextFlash { get { lock (gate) return failNextFlash; } set { lock (gate) failNextFlash = value; } }
     /// <summary>A firmware block (BLE 15 and above, which number their blocks) to lose once and ask for again.</summary>
     public int? LoseFirmwareBlock { get { lock (gate) return loseBlock; } set { lock (gate) loseBlock = value; } }
-
-    /// <summary>The state as ABO and FORCE report it.</summary>
-    public FlasherStateType State { get { lock (gate) return StateNow(); } }
 
     /// <summary>Changes the state and notifies it, as the flasher does on its own.</summary>
     public void SetState(string state, bool flashing = false, int progressPercent = 0)
@@ -186,33 +181,8 @@ public sealed class SimulatedFlasher : GattDevice
     /// <summary>Sends a line on the debug characteristic.</summary>
     public void SendDebugLine(string line) => Notify(StateSvc, DebugCh, Encoding.UTF8.GetBytes(line));
 
-    /// <summary>Stores an event (id: next free, time: the flasher's clock) and notifies it if events are subscribed.</summary>
-    public CommonEventDataType AddEvent(string content, uint? id = null, ushort subId = 1)
-    {
-        CommonEventDataType added;
-        lock (gate)
-        {
-            added = new CommonEventDataType
-            {
-                EventId = id ?? (events.Count == 0 ? 1 : events.Max(e => e.EventId) + 1),
-                EventSubId = subId,
-                Timestamp = (uint)(Clock ?? DateTimeOffset.UtcNow).ToUnixTimeSeconds(),
-                Content = content
-            };
-            events.Add(added);
-        }
-        QueueEvents([added]);
-        return Copy(added);
-    }
-
     public IReadOnlyList<CommonEventDataType> Events { get { lock (gate) return events.Select(Copy).ToArray(); } }
     public IReadOnlyList<CommonEventDataType> RemovedEvents { get { lock (gate) return removedEvents.Select(Copy).ToArray(); } }
-
-    /// <summary>The flasher's clock, once the app has set it (DATETIME_WRITE).</summary>
-    public DateTimeOffset? Clock
-    {
-        get { lock (gate) return clockOffsetSeconds is long offset ? DateTimeOffset.UtcNow.AddSeconds(offset) : null; }
-    }
 
     /// <summary>Bytes kept by file type (FlasherFileType: 1 flash, 2 configuration, 3 diagnostic list).</summary>
     public byte[]? GetFile(int fileType) { lock (gate) return files.TryGetValue(fileType, out var f) ? f.ToArray() : null; }
@@ -225,16 +195,11 @@ public sealed class SimulatedFlasher : GattDevice
     /// <summary>The last firmware image received in full.</summary>
     public byte[]? FirmwareImage { get { lock (gate) return firmwareImage?.ToArray(); } }
 
-    /// <summary>The full ID that a read of the FID characteristic gives (JSON: vin, cu).</summary>
-    public string StoredFullId { get { lock (gate) return storedFullId; } set { lock (gate) storedFullId = value; } }
     /// <summary>Forgets the control units' answers, as a flasher that has not scanned yet.</summary>
-    public void ClearStoredFullId() => StoredFullId = new JsonObject { ["vin"] = "", ["cu"] = null }.ToJsonString();
+    public void ClearStoredFullId() { lock (gate) storedFullId = new JsonObject { ["vin"] = "", ["cu"] = null }.ToJsonString(); }
 
     public int LedBrightness { get { lock (gate) return ledBrightness; } set { lock (gate) ledBrightness = value; } }
-    public SimLaunchControl LaunchControl { get { lock (gate) return launchControl; } set { lock (gate) launchControl = value; } }
     public bool RecoveryPending { get { lock (gate) return recoveryPending; } set { lock (gate) recoveryPending = value; } }
-    public string AboMask { get { lock (gate) return aboMask; } }
-    public string ForceMask { get { lock (gate) return forceMask; } }
 
     public IReadOnlyList<string> Commands { get { lock (gate) return commands.ToArray(); } }
     public IReadOnlyList<string> ConsoleCommands { get { lock (gate) return consoleCommands.ToArray(); } }
@@ -354,13 +319,9 @@ public sealed class SimulatedFlasher : GattDevice
         }
         else if (command.StartsWith("dcClrDTC:"))
             Vehicle.ClearDtcs(command[9..]);
-        else if (command.StartsWith("abo:"))
-            lock (gate) aboMask = command[4..];
-        else if (command.StartsWith("force:"))
-            lock (gate) forceMask = command[6..];
-        else if (command == "sfRecover" || command.StartsWith("sfFab"))
+        else if (command == "sfRecover" || command.StartsWith("sfFab") || command.StartsWith("abo:") || command.StartsWith("force:"))
         {
-            // Accepted; the flasher's own factory recovery is not simulated further.
+            // Accepted; the flasher's own factory recovery and notification masks are not simulated further.
         }
         else known = false;
         Later(50, () => Notify(StateSvc, CommandCh, Encoding.UTF8.GetBytes(command + (known ? ":OK" : ":ERR"))));
@@ -453,12 +414,8 @@ public sealed class SimulatedFlasher : GattDevice
     void OnEventWrite(byte[] data)
     {
         if (data.Length == 0) return;
-        if (data[0] == (byte)MessageType.DATETIME_WRITE && data.Length >= 5)
-        {
-            var seconds = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(1));
-            lock (gate) clockOffsetSeconds = seconds - DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        }
-        else if (data[0] == (byte)MessageType.EVENT_REMOVE && data.Length >= 7)
+        // DATETIME_WRITE (the app's clock) is taken and not kept: stored events keep the data file's times.
+        if (data[0] == (byte)MessageType.EVENT_REMOVE && data.Length >= 7)
         {
             var id = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(1));
             var sub = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(5));
@@ -527,7 +484,7 @@ public sealed class SimulatedFlasher : GattDevice
         {
             var values = fields.Select(f => Convert.ToInt32(f.Trim(), 16)).ToArray();
             // Applied: the flasher's launch control is back to lcOK with the new values.
-            LaunchControl = new SimLaunchControl((int)LCState.lcOK, values[1], values[2], values[3], values[4]);
+            lock (gate) launchControl = new SimLaunchControl((int)LCState.lcOK, values[1], values[2], values[3], values[4]);
         }
         catch (FormatException) { }
     }

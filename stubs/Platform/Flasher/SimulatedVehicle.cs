@@ -21,7 +21,6 @@ public sealed class SimulatedControlUnit
 
     /// <summary>The unit's answer in the full ID ("cu" entry): controller_type, ecu_type, hw, sw1.</summary>
     public JsonObject FullIdAnswer { get; }
-    public string ControllerType => FullIdAnswer["controller_type"]?.GetValue<string>() ?? "";
     public string Protocol { get; }
     /// <summary>Physical CAN request address, or null for a unit that no CAN request reaches.</summary>
     public int? RequestAddress { get; }
@@ -86,9 +85,6 @@ public sealed class SimulatedVehicle
     public IReadOnlyList<SimulatedControlUnit> ControlUnits { get; }
     /// <summary>CAN addresses that send frames once registered, with the bytes after the frame counter.</summary>
     public IReadOnlyDictionary<int, byte[]> Broadcasts { get; }
-
-    /// <summary>The stored fault codes.</summary>
-    public IReadOnlyList<string> Dtcs { get { lock (gate) return dtcs.ToArray(); } }
 
 
     bool HasProtocol(string protocol) => ControlUnits.Any(c => c.Protocol.Equals(protocol, StringComparison.OrdinalIgnoreCase));

@@ -19,18 +19,18 @@ namespace Shiny.BluetoothLE
 
     public record ScanConfig(params string[] ServiceUuids);
 
-    public record ManufacturerData(ushort CompanyId, byte[] Data);
+    public record ManufacturerData(byte[] Data);
 
-    public record AdvertisementData(string? LocalName, string[]? ServiceUuids, ManufacturerData? ManufacturerData);
+    public record AdvertisementData(string? LocalName, ManufacturerData? ManufacturerData);
 
-    public record ScanResult(IPeripheral Peripheral, int Rssi, AdvertisementData? AdvertisementData);
+    public record ScanResult(IPeripheral Peripheral, AdvertisementData? AdvertisementData);
 
     public record BleServiceInfo(string Uuid);
 
     /// <summary>A characteristic as looked up on a connected peripheral; IsNotifying is the state at look-up.</summary>
     public record BleCharacteristicInfo(BleServiceInfo Service, string Uuid, bool IsNotifying);
 
-    public record BleCharacteristicResult(BleCharacteristicInfo Characteristic, byte[] Data);
+    public record BleCharacteristicResult(byte[] Data);
 
     public record AndroidConnectionConfig(bool AutoConnect = true, Android.Bluetooth.GattConnectionPriority ConnectionPriority = Android.Bluetooth.GattConnectionPriority.Balanced);
 

@@ -82,7 +82,6 @@ public abstract class GattDevice
     public string Uuid { get; }
     public abstract string Name { get; }
     public abstract AdvertisementData Advertisement { get; }
-    public virtual int Rssi => -60;
     public IReadOnlyCollection<string> ServiceUuids => gatt.Keys;
 
     /// <summary>Raised (on the device's notification thread) whenever the link's state changes.</summary>
@@ -113,7 +112,6 @@ public abstract class GattDevice
         }
         lock (linkGate) mtu = DefaultMtu;
         SetLink(ConnectionState.Connected);
-        OnConnected();
     }
 
     internal void CancelConnection()
@@ -174,7 +172,6 @@ public abstract class GattDevice
     protected abstract byte[] OnRead(string service, string characteristic);
     protected abstract void OnWrite(string service, string characteristic, byte[] data, bool withResponse);
     protected virtual void OnSubscribed(string service, string characteristic) { }
-    protected virtual void OnConnected() { }
     protected virtual void OnDisconnected() { }
     /// <summary>A reason to refuse a connection, or null to accept it.</summary>
     protected virtual string? RefuseConnection() => null;
@@ -296,7 +293,7 @@ public sealed class BleManager : IBleManager, IDisposable
             {
                 if (wanted.Length > 0 && !device.ServiceUuids.Any(s => wanted.Contains(s, StringComparer.OrdinalIgnoreCase)))
                     continue;
-                observer.OnNext(new ScanResult(Peripheral.For(device), device.Rssi, device.Advertisement));
+                observer.OnNext(new ScanResult(Peripheral.For(device), device.Advertisement));
             }
         });
         return Disposable.Create(() =>
@@ -376,8 +373,8 @@ public sealed class Peripheral : IPeripheral
     {
         await Task.Yield();
         cancelToken.ThrowIfCancellationRequested();
-        var info = Info(serviceUuid, characteristicUuid);
-        return new BleCharacteristicResult(info, device.Read(serviceUuid, characteristicUuid));
+        Info(serviceUuid, characteristicUuid);
+        return new BleCharacteristicResult(device.Read(serviceUuid, characteristicUuid));
     }
 
     public Task<BleCharacteristicResult> WriteCharacteristicAsync(BleCharacteristicInfo characteristic, byte[] data, bool withResponse = true, CancellationToken cancelToken = default, int timeoutMs = 3000) =>
@@ -389,9 +386,9 @@ public sealed class Peripheral : IPeripheral
         var sent = data.ToArray();
         await Task.Yield();
         cancelToken.ThrowIfCancellationRequested();
-        var info = Info(serviceUuid, characteristicUuid);
+        Info(serviceUuid, characteristicUuid);
         device.Write(serviceUuid, characteristicUuid, sent, withResponse);
-        return new BleCharacteristicResult(info, sent);
+        return new BleCharacteristicResult(sent);
     }
 
     public IObservable<BleCharacteristicResult> NotifyCharacteristic(BleCharacteristicInfo characteristic, bool useIndicationsIfAvailable = true) =>
@@ -401,17 +398,16 @@ public sealed class Peripheral : IPeripheral
     public IObservable<BleCharacteristicResult> NotifyCharacteristic(string serviceUuid, string characteristicUuid, bool useIndicationsIfAvailable = true) =>
         Observable.Create<BleCharacteristicResult>(observer =>
         {
-            BleCharacteristicInfo info;
             try
             {
-                info = Info(serviceUuid, characteristicUuid) with { IsNotifying = true };
+                Info(serviceUuid, characteristicUuid);
             }
             catch (Exception ex)
             {
                 observer.OnError(ex);
                 return Disposable.Empty;
             }
-            return device.Subscribe(serviceUuid, characteristicUuid, data => observer.OnNext(new BleCharacteristicResult(info, data)));
+            return device.Subscribe(serviceUuid, characteristicUuid, data => observer.OnNext(new BleCharacteristicResult(data)));
         });
 
     BleCharacteristicInfo Info(string serviceUuid, string characteristicUuid)
