@@ -1,3 +1,4 @@
+using BackendSimulator;
 using FlasherSimulator;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.LifecycleEvents;
@@ -6,7 +7,6 @@ using WelvaNia.Models;
 using WelvaNia.Models.Flasher;
 using WelvaNia.Services;
 using WelvaNia.Services.Public;
-using WelvaNia.Stubs.Backend;
 
 // The app keeps static state (Serilog, CancelationService, Authentication, the platform stand-ins).
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

@@ -91,7 +91,7 @@ public class VehicleTests
         var (ok, status) = await session.Flasher.GetServerApiStatus();
 
         Assert.True(ok);
-        Assert.Equal("CodeShooter backend stand-in", status.Server);
+        Assert.Equal("Backend stand-in", status.Server);
         Assert.Equal("2.3", status.API);
         Assert.InRange(DateTimeOffset.Parse(status.TimeStamp), DateTimeOffset.UtcNow.AddMinutes(-1), DateTimeOffset.UtcNow.AddMinutes(1));
     }

@@ -1,4 +1,6 @@
-namespace WelvaNia.Stubs.Backend;
+// Part of the STAND-IN for the maker's backend server (see BackendStandIn.cs): the endpoint paths
+// that it serves.
+namespace BackendSimulator;
 
 /// <summary>
 /// The backend's endpoint paths and the authentication header, written as the app's

@@ -1,4 +1,6 @@
-namespace WelvaNia.Stubs.Backend;
+// Part of the STAND-IN for the maker's backend server (see BackendStandIn.cs): the debug
+// console's websocket.
+namespace BackendSimulator;
 
 using System.Net.WebSockets;
 using System.Text;

@@ -1,4 +1,5 @@
-namespace WelvaNia.Stubs.Backend;
+// Part of the STAND-IN for the maker's backend server (see BackendStandIn.cs): its endpoints.
+namespace BackendSimulator;
 
 using System.Security.Cryptography;
 using System.Text;
@@ -389,10 +390,10 @@ public sealed partial class BackendStandIn
         if (call.Body["event"] is not JsonObject sent || sent["id"] is not JsonValue idValue || !idValue.TryGetValue(out uint id))
             return Error("EVENT_INVALID", "The event needs an id");
 
-        var stored = new StoredEvent(call.Serial, call.Uuid, id,
+        var stored = new StoredEvent(call.Serial, id,
             sent["sub"] is JsonValue sub && sub.TryGetValue(out ushort s) ? s : (ushort)0,
             sent["time"] is JsonValue time && time.TryGetValue(out uint t) ? t : 0u,
-            Str(sent, "content"), DateTimeOffset.UtcNow);
+            Str(sent, "content"));
         if (!m_Events.Any(e => e.Flasher == stored.Flasher && e.Id == stored.Id && e.Sub == stored.Sub && e.Time == stored.Time))
             m_Events.Add(stored);
         return new JsonObject { ["stored"] = true };
@@ -429,7 +430,7 @@ public sealed partial class BackendStandIn
         if (data.Length == 0)
             return Error("BACKUP_EMPTY", "No backup data");
 
-        m_Backups.Add(new StoredBackup(call.Serial, Str(call.Body, "vin"), data, Bool(call.Body, "restored"), DateTimeOffset.UtcNow));
+        m_Backups.Add(new StoredBackup(call.Serial, Str(call.Body, "vin"), data, Bool(call.Body, "restored")));
         return new JsonObject { ["stored"] = true };
     }
 
@@ -450,7 +451,7 @@ public sealed partial class BackendStandIn
         if (date.Length == 0)
             return Error("LOG_DATE_MISSING", "The log upload needs its date");
 
-        m_LogUploads.Add(new StoredLogUpload(call.Serial, date, Str(call.Body, "content"), DateTimeOffset.UtcNow));
+        m_LogUploads.Add(new StoredLogUpload(call.Serial, date, Str(call.Body, "content")));
         return new JsonObject();
     }
 

@@ -7,7 +7,7 @@
 // Run it:   dotnet run --project stubs/Backend -- --urls http://127.0.0.1:5080
 // In tests: var backend = await BackendStandIn.StartAsync();   // free loopback port
 //           Preferences.Set("backendUrl", backend.BaseAddress); ... await backend.StopAsync();
-namespace WelvaNia.Stubs.Backend;
+namespace BackendSimulator;
 
 using System.Security.Cryptography;
 using System.Text;
@@ -16,13 +16,13 @@ using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 
 /// <summary>An event the app sent (SendFlasherEventData), in the keys of CommonEventDataType.</summary>
-public sealed record StoredEvent(string Flasher, string Uuid, uint Id, ushort Sub, uint Time, string Content, DateTimeOffset Received);
+public sealed record StoredEvent(string Flasher, uint Id, ushort Sub, uint Time, string Content);
 
 /// <summary>An ECU backup the app sent (SendBackupEcuData).</summary>
-public sealed record StoredBackup(string Flasher, string Vin, string BackupData, bool Restored, DateTimeOffset Received);
+public sealed record StoredBackup(string Flasher, string Vin, string BackupData, bool Restored);
 
 /// <summary>An app log the app uploaded (UploadAppLogFile), as received.</summary>
-public sealed record StoredLogUpload(string Flasher, string Date, string Content, DateTimeOffset Received);
+public sealed record StoredLogUpload(string Flasher, string Date, string Content);
 
 /// <summary>A message that went over the debug console websocket (its JSON text as relayed).</summary>
 public sealed record ConsoleMessage(string SessionKey, string Json);

@@ -1,7 +1,7 @@
 // The backend stand-in as a program of its own (see BackendStandIn.cs):
 //   dotnet run --project stubs/Backend -- --urls http://127.0.0.1:5080
 // Without --urls it listens on http://127.0.0.1:5080. Options: --data <file> for another data file.
-namespace WelvaNia.Stubs.Backend;
+namespace BackendSimulator;
 
 public static class Program
 {
