@@ -106,12 +106,11 @@ internal class DeviceInfoService : IDeviceInfoService
     public DisplayInfo GetDisplayInformation()
     {
         DisplayInfo displayinformation = new();
-        // The read is only queued; unless this already runs on the main thread, the code below may
-        // still see the empty default DisplayInfo.
-        MainThread.BeginInvokeOnMainThread(() =>
+        // The read runs on the main thread, and the code below waits for it.
+        MainThread.InvokeOnMainThreadAsync(() =>
         {
             displayinformation = DeviceDisplay.Current.MainDisplayInfo;
-        });
+        }).Wait();
 
         // With an empty DisplayInfo the divisions give NaN or infinity, not exceptions, so those
         // values are still written to resources.

@@ -14,4 +14,11 @@ public static class MainThread
         ArgumentNullException.ThrowIfNull(action);
         action();
     }
+
+    /// <summary>Runs the action at once on the caller's thread, as above, and gives a completed task.</summary>
+    public static Task InvokeOnMainThreadAsync(Action action)
+    {
+        BeginInvokeOnMainThread(action);
+        return Task.CompletedTask;
+    }
 }
