@@ -39,8 +39,11 @@ public class ConnectionTests
     public async Task ConnectGivesOkWithTheFlashersStateAndTheBackendsConfiguration()
     {
         await using var session = await AppSession.StartAsync();
+        var ble = session.App.Services.GetRequiredService<WelvaNia.Services.BLE.IBleServiceShiny>();
+        Assert.False(ble.IsFlasherConnected);
 
         Assert.Equal(FlasherErrorType.ERR_OK, await session.ConnectAsync("CS1001"));
+        Assert.True(ble.IsFlasherConnected);
 
         Assert.Equal(("CS1001", "1.16"), (session.Flasher.FlasherState.SerialNumber, session.Flasher.FlasherState.FirmwareVersion));
         var config = session.Flasher.FlasherConfiguration;
@@ -100,10 +103,12 @@ public class ConnectionTests
         await session.ConnectAsync();
         var flasher = FlasherSimulation.Get("CS1001");
 
-        var stored = await AppSession.Until(() => session.Backend!.Events.SingleOrDefault());
-        Assert.Equal(("CS1001", 7u, (ushort)1, 1700000000u, "FLASH_START"), (stored.Flasher, stored.Id, stored.Sub, stored.Time, stored.Content));
-        await AppSession.Until(() => flasher.RemovedEvents.Count == 1);
+        // Two events back to back; the second is longer than one notification and comes in chunks.
+        var stored = await AppSession.Until(() => session.Backend!.Events is { Count: 2 } events ? events.OrderBy(e => e.Id).ToArray() : null);
+        Assert.Equal(("CS1001", 7u, (ushort)1, 1700000000u, "FLASH_START"), (stored[0].Flasher, stored[0].Id, stored[0].Sub, stored[0].Time, stored[0].Content));
+        await AppSession.Until(() => flasher.RemovedEvents.Count == 2);
         Assert.Empty(flasher.Events);
+        Assert.Equal((8u, flasher.RemovedEvents.Single(e => e.EventId == 8).Content), (stored[1].Id, stored[1].Content));
     }
 
     [Fact]

@@ -37,7 +37,7 @@ internal partial class BleServiceShiny : IBleServiceShiny
     /// <summary>
     /// Get the device status of <see cref="Android.Bluetooth.BluetoothDevice"/> for the BLE device Flasher
     /// </summary>
-    public bool IsFlasherConnected => InstancePeripheral.IsConnected();
+    public bool IsFlasherConnected => InstancePeripheral?.IsConnected() == true;
 
     /// <summary>
     /// Observable list of all discovered flahser BLE devices
@@ -341,7 +341,7 @@ internal partial class BleServiceShiny : IBleServiceShiny
                 }
             }
         }
-        for (int i = 0; i < FlasherBleDevices.Count; i++)
+        for (int i = FlasherBleDevices.Count - 1; i >= 0; i--)
         {
             {
                 // Devices not seen for 5 s or more are removed from the list.
@@ -955,11 +955,10 @@ internal partial class BleServiceShiny : IBleServiceShiny
 
             TCS_UpdaterStateResponded = new TaskCompletionSource<bool>();
 
-            // Version 9 and below have no state notification to wait for. A fixed 2 s pause stands
-            // in for the acknowledgement of the length header.
+            // Version 9 and below have no state notification to wait for. A fixed 2 s pause after
+            // the length header stands in for its acknowledgement.
             if (this.m_BleVersion <= 9)
             {
-                await Task.Delay(2000);
                 TCS_UpdaterStateResponded.TrySetResult(true);
             }
             else
@@ -1014,6 +1013,10 @@ internal partial class BleServiceShiny : IBleServiceShiny
             swTimingMeasurement.Restart();
             await this.InstancePeripheral.WriteCharacteristicAsync(UpdaterLengthCharacteristic, pktSize.ToArray(), true)
                 .WaitAsync(CancelAllToken);
+            if (this.m_BleVersion <= 9)
+            {
+                await Task.Delay(2000);
+            }
             try
             {
                 // If the device does not acknowledge the header within 5 s, the method returns.
@@ -1475,23 +1478,20 @@ internal partial class BleServiceShiny : IBleServiceShiny
                 {
                     this.m_FlasherEventCache = String.Empty;
                     Serilog.Log.Debug("Enable and Subscribe Notification of Flasher Events");
-                    // Throttle forwards a notification only after 1 s without further
-                    // notifications, so only the last chunk of a burst reaches the handler.
                     m_EventCharacteristicSubscription = this.InstancePeripheral
                         .NotifyCharacteristic(charactorisitc, true)
-                        .Throttle(TimeSpan.FromSeconds(1))
                         .Publish().RefCount()
                         .Subscribe((bleCharacteristicResult) =>
                     {
                         if (bleCharacteristicResult != null && bleCharacteristicResult.Data.Length > 0)
                         {
-                            m_FlasherEventCache += Encoding.Default.GetString(bleCharacteristicResult.Data).Trim('\0').Trim();
+                            m_FlasherEventCache += Encoding.Default.GetString(bleCharacteristicResult.Data).Trim('\0', '\u0004').Trim();
                             var lengthBeforeSplit = bleCharacteristicResult.Data.Length;
                             var bytesRecieved = bleCharacteristicResult.Data;
 
-                            // A chunk whose last byte is 0x04 is only appended to the cache. Any
-                            // other chunk is treated as the end of an event, and the cache is
-                            // parsed as one JSON object.
+                            // A chunk whose last byte is 0x04 is only appended to the cache, without
+                            // that marker. Any other chunk is treated as the end of an event, and the
+                            // cache is parsed as one JSON object.
                             if (bytesRecieved[bytesRecieved.Length - 1] != 0x04)
                             {
                                 try
@@ -1661,6 +1661,7 @@ internal partial class BleServiceShiny : IBleServiceShiny
             // link with file data.
             await this.SetNotifyEvents(false);
             FlasherServiceProvider.SetLoggingLevel(LogEventLevel.Error);
+            IDisposable? maindisp = null;
             try
             {
                 var FlashServiceLengthCharacteristic = await this.InstancePeripheral
@@ -1699,7 +1700,7 @@ internal partial class BleServiceShiny : IBleServiceShiny
                 }
                 // The state notification is subscribed before the length is written, so the MTU
                 // reply cannot be missed.
-                var maindisp = this.InstancePeripheral.NotifyCharacteristic(FlashServiceStateCharacteristic, true)
+                maindisp = this.InstancePeripheral.NotifyCharacteristic(FlashServiceStateCharacteristic, true)
                     .Subscribe(ResponseSubscribeHandler).DisposedBy(disposeAll);
 
                 void MtuResponseHandler(string strCharacteristicResult)
@@ -1864,6 +1865,7 @@ internal partial class BleServiceShiny : IBleServiceShiny
             }
             catch (Exception e)
             {
+                maindisp?.Dispose();
                 observer.OnError(e);
                 Serilog.Log.Error(e, "Exception occured during file transfer");
             }

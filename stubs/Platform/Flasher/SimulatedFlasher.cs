@@ -98,6 +98,8 @@ public sealed class SimulatedFlasher : GattDevice
     FirmwareLayout firmwareLayout;
     byte[]? firmwareBuffer;
     int firmwareReceived, firmwarePacketSize, nextBlock;
+    // Below BLE 10 the flasher is ready for packets 1 s after the header and drops earlier ones.
+    DateTime firmwareReadyAt;
 
     internal SimulatedFlasher(SimData.Flasher definition, SimData data)
         : base($"flasher:{definition.Serial}:{Interlocked.Increment(ref instances)}", Gatt())
@@ -431,8 +433,9 @@ public sealed class SimulatedFlasher : GattDevice
     }
 
     /// <summary>
-    /// Notifies the events one by one, each in one chunk, 1.2 s apart (the app passes only the
-    /// last notification of each second on), starting 300 ms after the subscription.
+    /// Notifies the events one after another, starting 300 ms after the subscription. An event
+    /// longer than one notification (the MTU less 3) goes in chunks; each but the last ends with
+    /// the marker byte 0x04.
     /// </summary>
     void QueueEvents(IEnumerable<CommonEventDataType> toSend)
     {
@@ -451,7 +454,6 @@ public sealed class SimulatedFlasher : GattDevice
         await Task.Delay(300);
         while (true)
         {
-            byte[]? chunk = null;
             lock (gate)
             {
                 if (pendingEvents.Count == 0 || !HasSubscribers(StateSvc, EventCh))
@@ -465,11 +467,12 @@ public sealed class SimulatedFlasher : GattDevice
                 var stored = events.FirstOrDefault(e => e.EventId == id && e.EventSubId == sub);
                 if (stored != null)
                 {
-                    chunk = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(stored));
-                    Notify(StateSvc, EventCh, chunk);
+                    var json = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(stored));
+                    int size = Mtu - 4;
+                    for (int at = 0; at < json.Length; at += size)
+                        Notify(StateSvc, EventCh, json.Length - at > size ? [.. json.AsSpan(at, size), 0x04] : json[at..]);
                 }
             }
-            if (chunk != null) await Task.Delay(1200);
         }
     }
 
@@ -649,6 +652,7 @@ public sealed class SimulatedFlasher : GattDevice
                     firmwareBuffer = new byte[length];
                     firmwareReceived = 0;
                     nextBlock = 0;
+                    firmwareReadyAt = DateTime.UtcNow.AddSeconds(BleVersion <= 9 ? 1 : 0);
                 }
             }
         }
@@ -664,7 +668,7 @@ public sealed class SimulatedFlasher : GattDevice
         lock (gate)
         {
             // A packet longer than the size announced in the header is refused (dropped).
-            if (firmwareBuffer == null || data.Length > firmwarePacketSize) return;
+            if (firmwareBuffer == null || data.Length > firmwarePacketSize || DateTime.UtcNow < firmwareReadyAt) return;
             switch (firmwareLayout)
             {
                 case FirmwareLayout.LengthPrefixed:

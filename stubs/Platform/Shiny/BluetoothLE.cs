@@ -66,8 +66,8 @@ namespace Shiny.BluetoothLE
 
     public static class PeripheralExtensions
     {
-        /// <summary>False for a null peripheral as for one whose link is down.</summary>
-        public static bool IsConnected(this IPeripheral? peripheral) => peripheral?.Status == ConnectionState.Connected;
+        /// <summary>True while the peripheral's link is up.</summary>
+        public static bool IsConnected(this IPeripheral peripheral) => peripheral.Status == ConnectionState.Connected;
 
         /// <summary>MTU requests are an Android feature, and the app's host is Android.</summary>
         public static bool CanRequestMtu(this IPeripheral peripheral) => true;
