@@ -29,7 +29,8 @@ public class DatalogTests
         bool done = false;
         Exception? error = null;
         session.Flasher.PollSupportedDataloggingItems(forcePolling).Subscribe(ui => { lock (progress) progress.Add(ui.Progress); }, ex => error = ex, () => done = true);
-        await AppSession.Until(() => done || error != null);
+        // A control unit that stays silent costs the request's 15 s timeout.
+        await AppSession.Until(() => done || error != null, TimeSpan.FromSeconds(30));
         Assert.Null(error);
         lock (progress) return [.. progress];
     }
@@ -70,7 +71,7 @@ public class DatalogTests
         var flasher = FlasherSimulation.Get("CS1001");
 
         var progress = await Poll(session);
-        Assert.Equal([0, 0.25, 0.5, 0.75, 1], progress);
+        Assert.Equal([0, 0.25, 0.5, 0.75, 1, 1], progress);
         string[] asked = ["7DF:0100", "7DF:0120", "7DF:0140", "7DF:0160", "7E0:221234", "7E0:229999", "7E0:2300FF1000"];
         Assert.Equal(asked, Requests(flasher));
         Assert.Equal([1, 2, 3, 4, 6, 20, 22], ListedIds(flasher));
@@ -85,6 +86,11 @@ public class DatalogTests
 
         await Poll(session, forcePolling: true);
         Assert.Equal([.. asked, .. asked], Requests(flasher));
+
+        // No reply for the last SAE block: the PIDs of the other blocks still count.
+        flasher.Vehicle.ControlUnits[0].SupportedPids.Remove(0x60);
+        await Poll(session, forcePolling: true);
+        Assert.Equal([1, 2, 3, 4, 6, 20, 22], ListedIds(flasher));
     }
 
     [Fact]
@@ -95,6 +101,10 @@ public class DatalogTests
         await Poll(session);
         Assert.Equal(["7E0:221234", "7E0:229999", "7E0:2300FF1000"], Requests(flasher));
         Assert.Equal([20, 22], ListedIds(flasher));
+        // A second poll shows the same defaults, each once.
+        await Poll(session);
+        using (var shown = new Shown(session))
+            Assert.Equal([20, 22], shown.LastIds);
 
         session.Backend!.Update(d => d["datalog_tables"]!["ECM_SIM1"] = new JsonArray(Row(d, 5).DeepClone(), Row(d, 21).DeepClone()));
         await session.Flasher.ReadFullIdData();
@@ -124,6 +134,8 @@ public class DatalogTests
         Mark(session, 2, false);
         Assert.True(await session.Flasher.UpdateVisibleDatalogItems());
         shown.Dispose();
+        // With the page gone, a save still works.
+        Assert.True(await session.Flasher.UpdateVisibleDatalogItems());
         await Poll(session);
         using var again = new Shown(session);
         session.Flasher.EditDataloggingItems(false);

@@ -44,8 +44,8 @@ class DiagnosticDataService(IDatabaseService DatabaseService, IBleServiceShiny b
     public IObservable<BindingList<AppDatalogTableType>> DiagnosticData()
     {
         // A new subject is made on every call, and EditDataloggingItems and UpdateVisibleItems
-        // push through the latest one. Disposing a subscription disposes that subject, so pushing
-        // afterwards throws.
+        // push through the latest one. Disposing a subscription completes that subject and stops
+        // the timer, so pushing afterwards reaches no one.
         LocalDatalistsubject = new Subject<BindingList<AppDatalogTableType>>();
 
         return Observable.Create<BindingList<AppDatalogTableType>>((observer) =>
@@ -65,7 +65,9 @@ class DiagnosticDataService(IDatabaseService DatabaseService, IBleServiceShiny b
 
             return Disposable.Create(() =>
             {
-                LocalDatalistsubject.Dispose();
+                LocalDatalistsubject.OnCompleted();
+                timer.Elapsed -= TimerEvent;
+                timer.Enabled = false;
             });
         });
     }
@@ -142,6 +144,7 @@ class DiagnosticDataService(IDatabaseService DatabaseService, IBleServiceShiny b
 
                 UIControl.Progress = 1d;
                 UIControl.ProgressStr = "100 %";
+                observer.OnNext(UIControl);
 
                 // This local function captures SpecificSupportedIDList and UIControl from the
                 // enclosing lambda and adds to that list directly.
@@ -266,11 +269,12 @@ class DiagnosticDataService(IDatabaseService DatabaseService, IBleServiceShiny b
                                                                           CanMsgType.USDT);
 
         // Each reply to service 01 starts with the echoed mode byte plus 0x40 and the requested
-        // PID, so skipping two bytes leaves the four-byte support bitmap.
-        var resString1 = sae1_20response.RxData!.Skip(2).ToArray();
-        var resString2 = sae21_40response.RxData!.Skip(2).ToArray();
-        var resString3 = sae41_60response.RxData!.Skip(2).ToArray();
-        var resString4 = sae61_80response.RxData!.Skip(2).ToArray();
+        // PID, so skipping two bytes leaves the four-byte support bitmap. A block with no reply
+        // counts as no PID supported.
+        var resString1 = sae1_20response.RxData?.Skip(2).ToArray() ?? new byte[4];
+        var resString2 = sae21_40response.RxData?.Skip(2).ToArray() ?? new byte[4];
+        var resString3 = sae41_60response.RxData?.Skip(2).ToArray() ?? new byte[4];
+        var resString4 = sae61_80response.RxData?.Skip(2).ToArray() ?? new byte[4];
 
         // The bitmap arrives most significant byte first; reversing it lets BitConverter on a
         // little-endian device read it as one uint.
@@ -641,7 +645,7 @@ class DiagnosticDataService(IDatabaseService DatabaseService, IBleServiceShiny b
             }
             catch (Exception ex)
             {
-                Log.Error("Exception occured", ex);
+                Log.Error(ex, "Exception occured");
             }
         }     
         // remove SAE_STD from supported items
@@ -650,8 +654,8 @@ class DiagnosticDataService(IDatabaseService DatabaseService, IBleServiceShiny b
         // and add to defaults 
         var DefaultDiagnosticItemsAfterMerge = DefaultDiagnosticItems.Concat(MFPT);
 
-        // return defaults
-        return DefaultDiagnosticItems = new BindingList<AppDatalogTableType>(DefaultDiagnosticItemsAfterMerge.ToList());
+        // return defaults; DefaultDiagnosticItems keeps the SAE defaults alone
+        return new BindingList<AppDatalogTableType>(DefaultDiagnosticItemsAfterMerge.ToList());
     }
 
     public async void EditDataloggingItems(bool restoredefaults)

@@ -41,7 +41,8 @@ public sealed class SimulatedControlUnit
             case 0x01:
                 if (request.Count < 2) return [0x7F, 0x01, 0x13];
                 int pid = request[1];
-                if (pid % 0x20 == 0)
+                // A block of PIDs is answered where PID 0 or the block's own PID is supported.
+                if (pid % 0x20 == 0 && (pid == 0 || SupportedPids.Contains(pid)))
                 {
                     uint bitmap = 0;
                     foreach (var supported in SupportedPids)
