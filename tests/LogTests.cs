@@ -119,6 +119,10 @@ public class LogTests
         Assert.DoesNotContain("guest command", sim.ConsoleCommands);
         await AppSession.Until(() => FromFlasher("status: OK"));
         await AppSession.Until(() => backend.GetConsoleLines("CS1006").Any(line => line.EndsWith("status: OK")));
+        // A command longer than one 512-byte read of the websocket arrives whole.
+        var longCommand = "note " + new string('x', 500);
+        await backend.SendConsoleMessageAsync(sessionKey, "admin", longCommand);
+        await AppSession.Until(() => sim.ConsoleCommands.Contains(longCommand));
 
         // A command waiting at the backend comes with its reply to the next line.
         backend.QueueConsoleCommand("CS1006", "queued");

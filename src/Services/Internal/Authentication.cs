@@ -9,20 +9,24 @@ internal static class Authentication
     internal static string m_AuthenticationKey = string.Empty;
     internal static bool m_bIsAuthenticationKeyValid = false;
     internal static readonly TimeSpan m_tsTimerTime = TimeSpan.FromMilliseconds(500);
+    private static readonly object m_Lock = new();
 
     internal static void RequestNewAuthenticationKey(string strKey1, string strKey2)
     {
         if (strKey1 != null && strKey2 != null)
         {
-            //Update the Authentication token
-            CalculateAuthenticationString(strKey1, strKey2);
+            lock (m_Lock)
+            {
+                //Update the Authentication token
+                CalculateAuthenticationString(strKey1, strKey2);
 
-            //Destroy the old timer
-            m_Timer?.Dispose();
+                //Destroy the old timer
+                m_Timer?.Dispose();
 
-            //Start timer that invalidates the key
-            m_Timer = new Timer(TimerCallback, null, m_tsTimerTime, m_tsTimerTime);
-
+                //Start timer that invalidates the key; the timer is its own callback state
+                m_Timer = new Timer(TimerCallback);
+                m_Timer.Change(m_tsTimerTime, m_tsTimerTime);
+            }
         }
 
     }
@@ -36,20 +40,24 @@ internal static class Authentication
 
     internal static void TimerCallback(object? state)
     {
-        try
+        // A callback of a timer already replaced leaves the new key and timer alone.
+        lock (m_Lock)
         {
-            if (m_Timer != null)
+            try
             {
-                m_Timer?.Dispose();
-                m_bIsAuthenticationKeyValid = false;
+                if (m_Timer != null && m_Timer == state)
+                {
+                    m_Timer?.Dispose();
+                    m_bIsAuthenticationKeyValid = false;
+                }
             }
-        }
-        catch (Exception)
-        {
-            if (m_Timer != null)
+            catch (Exception)
             {
-                m_Timer?.Dispose();
-                m_bIsAuthenticationKeyValid = false;
+                if (m_Timer != null)
+                {
+                    m_Timer?.Dispose();
+                    m_bIsAuthenticationKeyValid = false;
+                }
             }
         }
     }

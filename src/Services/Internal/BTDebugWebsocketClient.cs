@@ -17,6 +17,7 @@ internal class BTDebugWebsocketClient : IBTDebugWebsocketClient
         {
             if (ws.State != WebSocketState.Open)
             {
+                ws.Dispose();
                 ws = new ClientWebSocket();
                 await ws.ConnectAsync(uri, CancellationToken.None);
                 Log.Information("Websocket Connection succesful");
@@ -24,7 +25,7 @@ internal class BTDebugWebsocketClient : IBTDebugWebsocketClient
         }
         catch (Exception ex)
         {
-            Log.Error("exception while connecting to Websocket", ex);
+            Log.Error(ex, "exception while connecting to Websocket");
         }
     }
 
@@ -46,8 +47,16 @@ internal class BTDebugWebsocketClient : IBTDebugWebsocketClient
             {
                 BtDebugWSMessage msg = new BtDebugWSMessage();
                 var buffer = new byte[512];
-                await ws.ReceiveAsync(buffer, CancellationToken.None);
-                var JSON = Encoding.UTF8.GetString(buffer).Trim('\0').Trim();
+                // A message longer than the buffer comes in several reads; they are joined up to
+                // its end.
+                var received = new List<byte>();
+                WebSocketReceiveResult result;
+                do
+                {
+                    result = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+                    received.AddRange(buffer.Take(result.Count));
+                } while (!result.EndOfMessage);
+                var JSON = Encoding.UTF8.GetString(received.ToArray()).Trim('\0').Trim();
 
                 try
                 {
