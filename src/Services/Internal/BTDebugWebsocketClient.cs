@@ -64,7 +64,7 @@ internal class BTDebugWebsocketClient : IBTDebugWebsocketClient
                 }
                 catch (Exception e)
                 {
-                    Log.Error("Exception occured", e);
+                    Log.Error(e, "Exception occured");
                 }
                 return msg;
             })
@@ -85,7 +85,7 @@ internal class BTDebugWebsocketClient : IBTDebugWebsocketClient
             }
             catch (Exception ex)
             {
-                Log.Error("exception while disconnecting from Websocket", ex);
+                Log.Error(ex, "exception while disconnecting from Websocket");
             }
             Log.Information("Websocket disconnect succesful");
         }
