@@ -620,19 +620,15 @@ internal class FlasherService : IFlasherService
 
     public void SetLaunchControl(int rpm, int boost) => bleService.SetLaunchControl(rpm, boost);
 
-    /// <summary>
-    /// The parameter names are DiagnosticDataService's: customRxID is the address the request is
-    /// sent to, customTxId the one its answer comes from, and useFlowControl waits for that answer.
-    /// </summary>
-    public Task<FlasherCustomCanMessageResponse> SendCustomCANMessage(int customRxID, IEnumerable<byte> TxData, int customTxId, bool useFlowControl = false,
+    public Task<FlasherCustomCanMessageResponse> SendCustomCANMessage(int TxAddr, IEnumerable<byte> CanData, int RxAddr, bool WithResponse = false,
                                                                       CanMsgType CanMsgType = CanMsgType.USDT, int timeout_ms = 15000)
     {
         return bleService.SendCustomCANMessage(new FlasherCustomCanMessage
         {
-            TxAddr = customRxID,
-            TxData = [.. TxData],
-            RxAddr = customTxId,
-            Withresponse = useFlowControl,
+            TxAddr = TxAddr,
+            TxData = [.. CanData],
+            RxAddr = RxAddr,
+            Withresponse = WithResponse,
             CanMsgType = CanMsgType,
         }, timeout_ms);
     }

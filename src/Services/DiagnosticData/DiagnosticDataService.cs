@@ -169,10 +169,10 @@ class DiagnosticDataService(IDatabaseService DatabaseService, IBleServiceShiny b
                                 TxData.Add(0x22);
                                 TxData.AddRange(DSI);
 
-                                var Response_REQUESTBYID = await flasherService.SendCustomCANMessage(customRxID: 0x7E0,
-                                                                                                      TxData: TxData,
-                                                                                                      customTxId: 0x7E8,
-                                                                                                      useFlowControl: true,
+                                var Response_REQUESTBYID = await flasherService.SendCustomCANMessage(TxAddr: 0x7E0,
+                                                                                                      CanData: TxData,
+                                                                                                      RxAddr: 0x7E8,
+                                                                                                      WithResponse: true,
                                                                                                       CanMsgType.USDT);
 
                                 if(Response_REQUESTBYID.RxData != null)
@@ -196,10 +196,10 @@ class DiagnosticDataService(IDatabaseService DatabaseService, IBleServiceShiny b
                                 TxData.Add(0x23);
                                 TxData.AddRange(DSIa);
 
-                                var Response_REQUESTBYADRESS = await flasherService.SendCustomCANMessage(customRxID: 0x7E0,
-                                                                                                          TxData: TxData,
-                                                                                                          customTxId: 0x7E8,
-                                                                                                          useFlowControl: true,
+                                var Response_REQUESTBYADRESS = await flasherService.SendCustomCANMessage(TxAddr: 0x7E0,
+                                                                                                          CanData: TxData,
+                                                                                                          RxAddr: 0x7E8,
+                                                                                                          WithResponse: true,
                                                                                                           CanMsgType.USDT);
 
                                 if (Response_REQUESTBYADRESS.RxData != null)
@@ -244,28 +244,28 @@ class DiagnosticDataService(IDatabaseService DatabaseService, IBleServiceShiny b
         // Service 01 requests go to the functional broadcast address 0x7DF and only the 0x7E8
         // reply is read, so only one control unit answers for the SAE list. PIDs 0x00, 0x20, 0x40
         // and 0x60 each return the support bitmap for the next 32 PIDs.
-        var sae1_20response = await flasherService.SendCustomCANMessage(customRxID: 0x7DF,
-                                                                          TxData: [0x01, 0x00],
-                                                                         customTxId: 0x7E8,
-                                                                          useFlowControl: true,
+        var sae1_20response = await flasherService.SendCustomCANMessage(TxAddr: 0x7DF,
+                                                                          CanData: [0x01, 0x00],
+                                                                         RxAddr: 0x7E8,
+                                                                          WithResponse: true,
                                                                           CanMsgType.USDT);
 
         var sae21_40response = await flasherService.SendCustomCANMessage(0x7DF,
-                                                                          TxData: [0x01, 0x20],
-                                                                          customTxId: 0x7E8,
-                                                                          useFlowControl: true,
+                                                                          CanData: [0x01, 0x20],
+                                                                          RxAddr: 0x7E8,
+                                                                          WithResponse: true,
                                                                           CanMsgType.USDT);
 
         var sae41_60response = await flasherService.SendCustomCANMessage(0x7DF,
-                                                                          TxData: [0x01, 0x40],
-                                                                          customTxId: 0x7E8,
-                                                                          useFlowControl: true,
+                                                                          CanData: [0x01, 0x40],
+                                                                          RxAddr: 0x7E8,
+                                                                          WithResponse: true,
                                                                           CanMsgType.USDT);
 
         var sae61_80response = await flasherService.SendCustomCANMessage(0x7DF,
-                                                                          TxData: [0x01, 0x60],
-                                                                          customTxId: 0x7E8,
-                                                                          useFlowControl: true,
+                                                                          CanData: [0x01, 0x60],
+                                                                          RxAddr: 0x7E8,
+                                                                          WithResponse: true,
                                                                           CanMsgType.USDT);
 
         // Each reply to service 01 starts with the echoed mode byte plus 0x40 and the requested
