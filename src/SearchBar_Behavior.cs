@@ -6,18 +6,18 @@ namespace WelvaNia;
 
 public class SearchBar_Behavior : Behavior<SearchBar>
 {
-    protected override void OnAttachedTo(SearchBar SearchBar)
+    protected override void OnAttachedTo(SearchBar searchBar)
     {
-        base.OnAttachedTo(SearchBar);
+        base.OnAttachedTo(searchBar);
         // Subscribed on attach and removed on detach with the same handler, so one behavior
         // instance pairs with one search bar.
-        SearchBar.TextChanged += OnSearchBarTextChanged;
+        searchBar.TextChanged += OnSearchBarTextChanged;
     }
 
-    protected override void OnDetachingFrom(SearchBar SearchBar)
+    protected override void OnDetachingFrom(SearchBar searchBar)
     {
-        base.OnDetachingFrom(SearchBar);
-        SearchBar.TextChanged -= OnSearchBarTextChanged;
+        base.OnDetachingFrom(searchBar);
+        searchBar.TextChanged -= OnSearchBarTextChanged;
     }
 
     /// <summary>

@@ -37,10 +37,10 @@ public static class FlasherServiceProvider
 
         builder.ConfigureLifecycleEvents(events =>
         {
-            events.AddAndroid(Android =>
+            events.AddAndroid(android =>
             {
                 // Only Android has a hook here; other platforms never run HandleEOLEvent.
-                Android.OnDestroy(_ =>
+                android.OnDestroy(_ =>
                 {
                     HandleEOLEvent();
                 });

@@ -606,8 +606,8 @@ internal partial class BleServiceShiny : IBleServiceShiny
     {
         if (this.InstancePeripheral != null)
         {
-            var charactorisitc = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_COMMAND_CHARACTERISTIC);
-            await this.InstancePeripheral.WriteCharacteristicAsync(charactorisitc, Encoding.Default.GetBytes("force:" + strMask));
+            var characteristic = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_COMMAND_CHARACTERISTIC);
+            await this.InstancePeripheral.WriteCharacteristicAsync(characteristic, Encoding.Default.GetBytes("force:" + strMask));
             // The 75 ms pause separates consecutive command writes on the same characteristic.
             await Task.Delay(75);
         }
@@ -617,8 +617,8 @@ internal partial class BleServiceShiny : IBleServiceShiny
     {
         if (this.InstancePeripheral != null)
         {
-            var charactorisitc = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_COMMAND_CHARACTERISTIC);
-            await this.InstancePeripheral.WriteCharacteristicAsync(charactorisitc, Encoding.Default.GetBytes("abo:" + strMask));
+            var characteristic = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_COMMAND_CHARACTERISTIC);
+            await this.InstancePeripheral.WriteCharacteristicAsync(characteristic, Encoding.Default.GetBytes("abo:" + strMask));
             await Task.Delay(75);
         }
 
@@ -631,23 +631,23 @@ internal partial class BleServiceShiny : IBleServiceShiny
     /// <returns>Task</returns>
     public async Task SetLedBrightness(byte u8LedBrightness)
     {
-        var charactorisitc = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_COMMAND_CHARACTERISTIC);
-        if (charactorisitc != null)
+        var characteristic = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_COMMAND_CHARACTERISTIC);
+        if (characteristic != null)
         {
             // Values above 99 are clamped. 0 is passed through unchanged.
             if (u8LedBrightness > 99)
             {
                 u8LedBrightness = 99;
             }
-            await this.InstancePeripheral.WriteCharacteristicAsync(charactorisitc, Encoding.Default.GetBytes($"sfBright:{u8LedBrightness}"));
+            await this.InstancePeripheral.WriteCharacteristicAsync(characteristic, Encoding.Default.GetBytes($"sfBright:{u8LedBrightness}"));
         }
     }
     public async Task StartFlash()
     {
-        var charactorisitc = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_COMMAND_CHARACTERISTIC);
-        if (charactorisitc != null)
+        var characteristic = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_COMMAND_CHARACTERISTIC);
+        if (characteristic != null)
         {
-            await this.InstancePeripheral.WriteCharacteristicAsync(charactorisitc, Encoding.Default.GetBytes("fcFlash"),true ,CancellationToken.None, 5000);
+            await this.InstancePeripheral.WriteCharacteristicAsync(characteristic, Encoding.Default.GetBytes("fcFlash"),true ,CancellationToken.None, 5000);
         }
     }
 
@@ -666,10 +666,10 @@ internal partial class BleServiceShiny : IBleServiceShiny
     /// <returns>Task</returns>
     public async Task ScanForSpecificControlUnits(string ControlUnitIdentification)
     {
-        var charactorisitc = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_COMMAND_CHARACTERISTIC);
-        if (charactorisitc != null)
+        var characteristic = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_COMMAND_CHARACTERISTIC);
+        if (characteristic != null)
         {
-            await this.InstancePeripheral.WriteCharacteristicAsync(charactorisitc, Encoding.Default.GetBytes("fcScan " + ControlUnitIdentification));
+            await this.InstancePeripheral.WriteCharacteristicAsync(characteristic, Encoding.Default.GetBytes("fcScan " + ControlUnitIdentification));
         }
     }
 
@@ -680,10 +680,10 @@ internal partial class BleServiceShiny : IBleServiceShiny
     /// <returns>Task</returns>
     public async Task FreeFlasherMemory()
     {
-        var charactorisitc = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_COMMAND_CHARACTERISTIC);
-        if (charactorisitc != null)
+        var characteristic = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_COMMAND_CHARACTERISTIC);
+        if (characteristic != null)
         {
-            await this.InstancePeripheral.WriteCharacteristicAsync(charactorisitc, Encoding.Default.GetBytes("sfErase"), true, CancellationToken.None, 5000);
+            await this.InstancePeripheral.WriteCharacteristicAsync(characteristic, Encoding.Default.GetBytes("sfErase"), true, CancellationToken.None, 5000);
         }
     }
 
@@ -751,40 +751,40 @@ internal partial class BleServiceShiny : IBleServiceShiny
 
     public async Task ResetRecovery()
     {
-        var charactorisitc = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_COMMAND_CHARACTERISTIC);
-        if (charactorisitc != null)
+        var characteristic = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_COMMAND_CHARACTERISTIC);
+        if (characteristic != null)
         {
-            await this.InstancePeripheral.WriteCharacteristicAsync(charactorisitc, Encoding.Default.GetBytes("fcReset"));
+            await this.InstancePeripheral.WriteCharacteristicAsync(characteristic, Encoding.Default.GetBytes("fcReset"));
         }
     }
 
     public async Task StartRecovery()
     {
-        var charactorisitc = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_COMMAND_CHARACTERISTIC);
-        if (charactorisitc != null)
+        var characteristic = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_COMMAND_CHARACTERISTIC);
+        if (characteristic != null)
         {
-            await this.InstancePeripheral.WriteCharacteristicAsync(charactorisitc, Encoding.Default.GetBytes("fcRecover"));
+            await this.InstancePeripheral.WriteCharacteristicAsync(characteristic, Encoding.Default.GetBytes("fcRecover"));
         }
     }
 
     public async Task<string> RecoverFlasher()
     {
         string result = "";
-        var charactorisitc = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_COMMAND_CHARACTERISTIC);
-        if (charactorisitc != null)
+        var characteristic = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_COMMAND_CHARACTERISTIC);
+        if (characteristic != null)
         {
-            await this.InstancePeripheral.WriteCharacteristicAsync(charactorisitc, Encoding.Default.GetBytes("sfRecover"));
+            await this.InstancePeripheral.WriteCharacteristicAsync(characteristic, Encoding.Default.GetBytes("sfRecover"));
         }
         return result;
     }
 
-    public async Task<string> RecoverFlasherWithParameters(string TBD)
+    public async Task<string> RecoverFlasherWithParameters(string parameters)
     {
         string result = "";
-        var charactorisitc = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_COMMAND_CHARACTERISTIC);
-        if (charactorisitc != null)
+        var characteristic = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_COMMAND_CHARACTERISTIC);
+        if (characteristic != null)
         {
-            await this.InstancePeripheral.WriteCharacteristicAsync(charactorisitc, Encoding.Default.GetBytes("sfFab " + TBD));
+            await this.InstancePeripheral.WriteCharacteristicAsync(characteristic, Encoding.Default.GetBytes("sfFab " + parameters));
         }
         return result;
     }
@@ -1326,11 +1326,11 @@ internal partial class BleServiceShiny : IBleServiceShiny
     /// <returns>Task</returns>
     public async Task ScanForControlUnits()
     {
-        var charactorisitc = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_COMMAND_CHARACTERISTIC);
-        if (charactorisitc != null)
+        var characteristic = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_COMMAND_CHARACTERISTIC);
+        if (characteristic != null)
         {
             Serilog.Log.Debug("Scan For Control units   fcScan");
-            await this.InstancePeripheral.WriteCharacteristicAsync(charactorisitc, Encoding.Default.GetBytes("fcScan"));
+            await this.InstancePeripheral.WriteCharacteristicAsync(characteristic, Encoding.Default.GetBytes("fcScan"));
         }
     }
 
@@ -1348,14 +1348,14 @@ internal partial class BleServiceShiny : IBleServiceShiny
     {
         if (this.InstancePeripheral != null && this.InstancePeripheral.IsConnected())
         {
-            var charactorisitc = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_ABO_CHARACTERISTIC);
-            if (charactorisitc != null)
+            var characteristic = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_ABO_CHARACTERISTIC);
+            if (characteristic != null)
             {
                 if (bOn)
                 {
                     Serilog.Log.Debug("Enable Notifcations FORCE/ABO");
                     this.m_AboCharacteristicSubscription?.Dispose();
-                    this.m_AboCharacteristicSubscription = this.InstancePeripheral.NotifyCharacteristic(charactorisitc, true).Subscribe((bleCharacteristicResult) =>
+                    this.m_AboCharacteristicSubscription = this.InstancePeripheral.NotifyCharacteristic(characteristic, true).Subscribe((bleCharacteristicResult) =>
                     {
                         // The first and last byte are dropped before parsing, so the JSON payload
                         // is expected between a leading and a trailing framing byte. Data shorter
@@ -1388,10 +1388,10 @@ internal partial class BleServiceShiny : IBleServiceShiny
     {
         if (this.InstancePeripheral != null && this.InstancePeripheral.IsConnected())
         {
-            BleCharacteristicInfo? charactorisitc = null;
+            BleCharacteristicInfo? characteristic = null;
             try
             {
-                charactorisitc = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_LED_CHARACTERISTIC);
+                characteristic = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_LED_CHARACTERISTIC);
             }
             catch (Exception ex)
             {
@@ -1400,9 +1400,9 @@ internal partial class BleServiceShiny : IBleServiceShiny
                 this.m_LEDCharacteristicSubscription = null;
                 return;
             }
-            Serilog.Log.Debug($"LED CHaracteristic-UUID {charactorisitc.Uuid}");
+            Serilog.Log.Debug($"LED CHaracteristic-UUID {characteristic.Uuid}");
 
-            if (charactorisitc != null)
+            if (characteristic != null)
             {
                 Serilog.Log.Debug("LED CHaracteristic is not null");
                 if (bOn)
@@ -1410,10 +1410,10 @@ internal partial class BleServiceShiny : IBleServiceShiny
                     Serilog.Log.Debug("LED CHaracteristic bOn is set");
                     // An already-notifying LED characteristic is left alone. No second
                     // subscription is created.
-                    if (!charactorisitc.IsNotifying)
+                    if (!characteristic.IsNotifying)
                     {
                         Serilog.Log.Debug("LED CHaracteristic is not Notifiying start subscription");
-                        this.m_LEDCharacteristicSubscription = this.InstancePeripheral.NotifyCharacteristic(charactorisitc, true).Subscribe((bleCharacteristicResult) =>
+                        this.m_LEDCharacteristicSubscription = this.InstancePeripheral.NotifyCharacteristic(characteristic, true).Subscribe((bleCharacteristicResult) =>
                         {
                             var strReturn = Encoding.ASCII.GetString(bleCharacteristicResult.Data).Trim('\0').Trim();
                             FlasherLEDSubject?.OnNext(strReturn);
@@ -1471,15 +1471,15 @@ internal partial class BleServiceShiny : IBleServiceShiny
     {
         if (this.InstancePeripheral != null && this.InstancePeripheral.IsConnected())
         {
-            var charactorisitc = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_EVENT_CHARACTERISTIC);
-            if (charactorisitc != null)
+            var characteristic = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_EVENT_CHARACTERISTIC);
+            if (characteristic != null)
             {
                 if (bOn)
                 {
                     this.m_FlasherEventCache = String.Empty;
                     Serilog.Log.Debug("Enable and Subscribe Notification of Flasher Events");
                     m_EventCharacteristicSubscription = this.InstancePeripheral
-                        .NotifyCharacteristic(charactorisitc, true)
+                        .NotifyCharacteristic(characteristic, true)
                         .Publish().RefCount()
                         .Subscribe((bleCharacteristicResult) =>
                     {
@@ -1548,12 +1548,12 @@ internal partial class BleServiceShiny : IBleServiceShiny
 
         if (this.InstancePeripheral != null && this.InstancePeripheral.IsConnected())
         {
-            var charactorisitc = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_COMMAND_CHARACTERISTIC);
-            if (charactorisitc != null)
+            var characteristic = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_COMMAND_CHARACTERISTIC);
+            if (characteristic != null)
             {
                 if (bOn)
                 {
-                    this.m_CommandCharacteristicSubscription = this.InstancePeripheral.NotifyCharacteristic(charactorisitc, true).Subscribe((bleCharacteristicResult) =>
+                    this.m_CommandCharacteristicSubscription = this.InstancePeripheral.NotifyCharacteristic(characteristic, true).Subscribe((bleCharacteristicResult) =>
                     {
                         if (bleCharacteristicResult != null && bleCharacteristicResult.Data.Length > 0)
                         {
@@ -1576,13 +1576,13 @@ internal partial class BleServiceShiny : IBleServiceShiny
     {
         if (this.InstancePeripheral != null && this.InstancePeripheral.IsConnected())
         {
-            var charactorisitc = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.DATASERVICE_CU_FID_CHARACTERISTIC);
-            if (charactorisitc != null)
+            var characteristic = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.DATASERVICE_CU_FID_CHARACTERISTIC);
+            if (characteristic != null)
             {
                 if (bOn)
                 {
                     Serilog.Log.Debug("Enable notifcation of FID Characteristic");
-                    m_FIDCharacteristicSubscription = this.InstancePeripheral.NotifyCharacteristic(charactorisitc, true).Subscribe((bleCharacteristicResult) =>
+                    m_FIDCharacteristicSubscription = this.InstancePeripheral.NotifyCharacteristic(characteristic, true).Subscribe((bleCharacteristicResult) =>
                     {
                         if (bleCharacteristicResult != null && bleCharacteristicResult.Data.Length > 0)
                         {
@@ -1605,12 +1605,12 @@ internal partial class BleServiceShiny : IBleServiceShiny
     {
         if (this.InstancePeripheral != null && this.InstancePeripheral.IsConnected())
         {
-            var charactorisitc = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_MSG_CHARACTERISTIC);
-            if (charactorisitc != null)
+            var characteristic = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_MSG_CHARACTERISTIC);
+            if (characteristic != null)
             {
                 if (bOn)
                 {
-                    this.m_MsgCharacteristicSubscription = this.InstancePeripheral.NotifyCharacteristic(charactorisitc, true).Subscribe((bleCharacteristicResult) =>
+                    this.m_MsgCharacteristicSubscription = this.InstancePeripheral.NotifyCharacteristic(characteristic, true).Subscribe((bleCharacteristicResult) =>
                     {
                         if (bleCharacteristicResult != null && bleCharacteristicResult.Data.Length > 0)
                         {
@@ -1632,10 +1632,10 @@ internal partial class BleServiceShiny : IBleServiceShiny
     public async Task<FlasherLaunchControlType> GetLaunchControl()
     {
         FlasherLaunchControlType lcdata = new();
-        var charactorisitc = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.LAUNCH_CTRL_SETTINGS_CHARACTERISTIC);
-        if (charactorisitc != null)
+        var characteristic = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.LAUNCH_CTRL_SETTINGS_CHARACTERISTIC);
+        if (characteristic != null)
         {
-            var databuf = (await this.InstancePeripheral.ReadCharacteristicAsync(charactorisitc,CancellationToken.None, 3000)).Data;
+            var databuf = (await this.InstancePeripheral.ReadCharacteristicAsync(characteristic,CancellationToken.None, 3000)).Data;
             var strData = Encoding.Default.GetString(databuf).Trim('\0');
             // The device answers with five comma-separated hex fields in the same order as the
             // write format above. Fewer fields make the indexing throw.
@@ -1885,7 +1885,7 @@ internal partial class BleServiceShiny : IBleServiceShiny
         {
             FlasherServiceProvider.SetLoggingLevel(LogEventLevel.Error);
             TaskCompletionSource done = new TaskCompletionSource();
-            var charactorisitc = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.CUSTOM_CAN_MESSAGE_CHARACTERISTIC_UUID);
+            var characteristic = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.CUSTOM_CAN_MESSAGE_CHARACTERISTIC_UUID);
             var outbuf = JsonSerializer.SerializeToUtf8Bytes(msg);
 
             IDisposable? sub = null;
@@ -1929,7 +1929,7 @@ internal partial class BleServiceShiny : IBleServiceShiny
 
             // Without Withresponse, the method returns after the write with a default response
             // object.
-            await this.InstancePeripheral.WriteCharacteristicAsync(charactorisitc, outbuf, true)
+            await this.InstancePeripheral.WriteCharacteristicAsync(characteristic, outbuf, true)
                 .ConfigureAwait(false);
 
 

@@ -649,10 +649,10 @@ class DiagnosticDataService(IDatabaseService DatabaseService, IBleServiceShiny b
             }
         }     
         // remove SAE_STD from supported items
-        var MFPT = SupportedDiagnosticItems.Where(x => x.Ecu_type != "SAE_STD");
+        var SpecificDiagnosticItems = SupportedDiagnosticItems.Where(x => x.Ecu_type != "SAE_STD");
 
         // and add to defaults 
-        var DefaultDiagnosticItemsAfterMerge = DefaultDiagnosticItems.Concat(MFPT);
+        var DefaultDiagnosticItemsAfterMerge = DefaultDiagnosticItems.Concat(SpecificDiagnosticItems);
 
         // return defaults; DefaultDiagnosticItems keeps the SAE defaults alone
         return new BindingList<AppDatalogTableType>(DefaultDiagnosticItemsAfterMerge.ToList());

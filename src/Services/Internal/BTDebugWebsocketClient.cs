@@ -33,8 +33,8 @@ internal class BTDebugWebsocketClient : IBTDebugWebsocketClient
     {
         var NewMessage = new BtDebugWSMessage() { Message = Message, Name = flashernumber, SessionKey = SessionKey };
         var JsonText = JsonSerializer.Serialize(NewMessage);
-        byte[] buffer2 = Encoding.UTF8.GetBytes(JsonText);
-        await ws.SendAsync(new ArraySegment<byte>(buffer2), WebSocketMessageType.Text, true, CancellationToken.None);
+        byte[] buffer = Encoding.UTF8.GetBytes(JsonText);
+        await ws.SendAsync(new ArraySegment<byte>(buffer), WebSocketMessageType.Text, true, CancellationToken.None);
     }
 
     public IObservable<string> WSReceiveObservable()

@@ -118,8 +118,8 @@ internal class DatabaseService : IDatabaseService
     public async Task DbgDeleteAll()
     {
         Log.Debug("Delete all Database Objects");
-        TableMapping SubDeviceMap = await Database.GetMappingAsync<DatabaseObject>();
-        int deletedItems = await Database.DeleteAllAsync(SubDeviceMap);
+        TableMapping mapping = await Database.GetMappingAsync<DatabaseObject>();
+        int deletedItems = await Database.DeleteAllAsync(mapping);
         Log.Debug($"Number of deleted Items: {deletedItems}");
     }
 }

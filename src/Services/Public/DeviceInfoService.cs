@@ -21,7 +21,7 @@ internal class DeviceInfoService : IDeviceInfoService
         Log.Information("Platform: " + GetPlatform());
         Log.Information("App-Version: " + GetAPPVersion());
         Log.Information("Assembly-Version: " + GetAssemblyVersion());
-        Log.Information("CallingAssembly: " + GetCallingAssembly().ToUpper());
+        Log.Information("CallingAssembly: " + GetAppName().ToUpper());
     }
 
     /// <summary>
@@ -98,7 +98,7 @@ internal class DeviceInfoService : IDeviceInfoService
         return Assembly.GetExecutingAssembly().GetName().Version.ToString();
     }
 
-    private static string GetCallingAssembly()
+    private static string GetAppName()
     {
         return AppInfo.Name;
     }

@@ -33,28 +33,28 @@ internal class ErrorHandler : IErrorHandler
         {
             // Branch order matters: the first matching type wins, so Exception subtypes never
             // reach later checks.
-            if (error is System.Exception exeptedError)
+            if (error is System.Exception exception)
             {
-                Log.Fatal(exeptedError, "Exception Occured");
+                Log.Fatal(exception, "Exception Occured");
                 // Timeouts always notify the user, whatever usernotification says.
-                if (exeptedError is TimeoutException)
+                if (exception is TimeoutException)
                 {
                     ErrorMessageEventSubject.OnNext(new ErrorMessageType { ErrorText = "Timeout Occured", ErrorMessage = "Please retry!" });
-                    ExceptionEventSubject.OnNext(exeptedError);
+                    ExceptionEventSubject.OnNext(exception);
                 }
                 else
                 {
                     // Cancellation is expected during shutdown or back navigation, so it is never
                     // shown to the user, but is still published on ExceptionEventSubject.
-                    if (exeptedError is TaskCanceledException)
+                    if (exception is TaskCanceledException)
                         usernotification = false;
                     else
-                    if (exeptedError is OperationCanceledException)
+                    if (exception is OperationCanceledException)
                         usernotification = false;
 
                     if (usernotification)
-                        ErrorMessageEventSubject.OnNext(new ErrorMessageType { ErrorText = "Developer Exception: ", ErrorMessage = exeptedError.Message + " " + exeptedError.StackTrace });
-                    ExceptionEventSubject.OnNext(exeptedError);
+                        ErrorMessageEventSubject.OnNext(new ErrorMessageType { ErrorText = "Developer Exception: ", ErrorMessage = exception.Message + " " + exception.StackTrace });
+                    ExceptionEventSubject.OnNext(exception);
                 }
             }
             else
