@@ -81,10 +81,9 @@ internal partial class BleServiceShiny : IBleServiceShiny
     private FlashingStatus m_flashingStatus;
 
     /// <summary>
-    /// C# has no octal literals, so 020 is decimal 20. The value is replaced once an MTU is
-    /// requested or read during connect.
+    /// The value is replaced once an MTU is requested or read during connect.
     /// </summary>
-    private int m_NegotiatedMtuSize = 020;
+    private int m_NegotiatedMtuSize = 20;
 
     private IDisposable? m_AboCharacteristicSubscription;
     private IDisposable? m_EventCharacteristicSubscription;
@@ -289,7 +288,6 @@ internal partial class BleServiceShiny : IBleServiceShiny
     void FlasherBleDevicesScanResult(IList<ScanResult> ListScanResults)
     {
         List<FlasherBleDeviceShinyType> templist = [];
-        var ScanResultCnt = ListScanResults.Count;
         foreach (var ScanResult in ListScanResults)
         {
             // Existing entries are matched by Equals against the peripheral. Duplicates within one
@@ -518,7 +516,6 @@ internal partial class BleServiceShiny : IBleServiceShiny
     /// </returns>
     public async Task<FlasherStateType?> ReadFlasherData()
     {
-        FlasherStateType? flasherstatetype = null;
         string strStateresult = "";
         Serilog.Log.Debug($"BLE VERSION IS: {this.m_BleVersion}");
         // Version 1 reads the force characteristic. Every other version reads the abo
@@ -536,14 +533,11 @@ internal partial class BleServiceShiny : IBleServiceShiny
         // Trailing NUL padding from the characteristic is removed before JSON parsing.
         strStateresult = Encoding.Default.GetString(databuf).Trim('\0');
         Serilog.Log.Debug("strTrimmedJsonString: " + strStateresult);
-        flasherstatetype = JsonSerializer.Deserialize<FlasherStateType>(strStateresult);
-        return flasherstatetype;
+        return JsonSerializer.Deserialize<FlasherStateType>(strStateresult);
     }
 
     public async Task<FlasherFullIdType> ReadFullIdData()
     {
-        FlasherFullIdType? flasherFullIdType = null;
-
         var FullIdCharacteristic = await this.InstancePeripheral.GetCharacteristicAsync(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.DATASERVICE_CU_FID_CHARACTERISTIC);
 
         var data = await this.InstancePeripheral.ReadCharacteristicAsync(FullIdCharacteristic);
@@ -551,18 +545,17 @@ internal partial class BleServiceShiny : IBleServiceShiny
         string strStateresult = Encoding.Default.GetString(data.Data).Trim('\0');
 
         Serilog.Log.Debug("FULL ID String from BLE CHAR: " + strStateresult);
-        flasherFullIdType = JsonSerializer.Deserialize<FlasherFullIdType>(strStateresult);
+        var flasherFullIdType = JsonSerializer.Deserialize<FlasherFullIdType>(strStateresult);
         // When the stored ID has no control-unit responses, a scan is triggered and the first
         // notified full ID within 10 s is used instead.
         if (flasherFullIdType.CuResponses == null)
         {
             await SetNotifyFullId(true);
             await this.ScanForControlUnits();
-            var id = await this.FlasherFIDSubject
+            flasherFullIdType = await this.FlasherFIDSubject
                 .AsObservable()
                 .FirstAsync()
                 .Timeout(TimeSpan.FromSeconds(10));
-            flasherFullIdType = id;
             await SetNotifyFullId(false);
         }
 
@@ -571,11 +564,9 @@ internal partial class BleServiceShiny : IBleServiceShiny
 
     public async Task<FlasherFullIdType?> ReadFullIdData(byte[] au8FIDConfigData)
     {
-        FlasherFullIdType? flasherFullIdType = null;
-        FlasherFileType fileType = FlasherFileType.CONFIGURATION_FILE;
         // Awaiting the upload observable subscribes to it and waits for it to complete, so the
         // configuration file is fully uploaded before the scan.
-        await this.UploadFileToFlasherTrueReactive(au8FIDConfigData, fileType);
+        await this.UploadFileToFlasherTrueReactive(au8FIDConfigData, FlasherFileType.CONFIGURATION_FILE);
         await Task.Delay(500);
         await SetNotifyFullId(true);
         await this.ScanForControlUnits();
@@ -584,11 +575,10 @@ internal partial class BleServiceShiny : IBleServiceShiny
 
         // If no ID is notified within 2.5 s, the ID is read directly through the parameterless
         // overload.
-        var id = await this.FlasherFIDSubject
+        var flasherFullIdType = await this.FlasherFIDSubject
             .AsObservable()
             .FirstAsync()
             .Timeout(TimeSpan.FromSeconds(2.5), Observable.FromAsync(this.ReadFullIdData));
-        flasherFullIdType = id;
         await SetNotifyFullId(false);
 
 
@@ -923,7 +913,7 @@ internal partial class BleServiceShiny : IBleServiceShiny
 
                     // Progress is a 0..1 fraction of bytes already sent. It is reported after each
                     // write and before the next read.
-                    UpdateProgress.Report((double)s32BytesSent / (double)au8FirmwareData.Length);
+                    UpdateProgress.Report((double)s32BytesSent / au8FirmwareData.Length);
                     s16BlockNr++;
 
                     if (this.m_BleVersion > 9 && this.m_BleVersion <= 14)
@@ -963,11 +953,8 @@ internal partial class BleServiceShiny : IBleServiceShiny
             }
             else
             {
-                var observable = this.InstancePeripheral.NotifyCharacteristic(UpdaterStateCharacteristic, true).Select(bleCharacteristicResult =>
-                {
-                    string strResult = Encoding.ASCII.GetString(bleCharacteristicResult.Data);
-                    return strResult;
-                });
+                var observable = this.InstancePeripheral.NotifyCharacteristic(UpdaterStateCharacteristic, true)
+                    .Select(bleCharacteristicResult => Encoding.ASCII.GetString(bleCharacteristicResult.Data));
                 // The subscription is registered before the length header is written, so the
                 // device's "OK" cannot arrive unobserved.
                 SubscribeFunctionDisposal = observable.Subscribe(StateNotificationHandler).DisposedBy(disposeAll);
@@ -990,7 +977,7 @@ internal partial class BleServiceShiny : IBleServiceShiny
             {
                 // Version 9 and below always use 179-byte packets, whatever MTU was negotiated.
                 // The header announces 178, the payload part after the length byte.
-                this.m_NegotiatedMtuSize = 179; ;
+                this.m_NegotiatedMtuSize = 179;
                 pktSize.Add((byte)(m_NegotiatedMtuSize - 1));
             }
             else if (this.m_BleVersion > 9 && this.m_BleVersion <= 14)
@@ -1188,8 +1175,8 @@ internal partial class BleServiceShiny : IBleServiceShiny
                             this.FlashingStatus = FlashingStatus.FLASHING_PROBLEM;
                         }
                         // Device progress is in percent. 57 becomes 0.57 and " 57.0 %".
-                        UIcontrol.Progress = (double)stAboFlash.Progress / 100.0;
-                        UIcontrol.ProgressStr = string.Format($"{string.Format("{0:0.0}", UIcontrol.Progress * 100).PadLeft(3)}") + " %";
+                        UIcontrol.Progress = stAboFlash.Progress / 100.0;
+                        UIcontrol.ProgressStr = string.Format("{0:0.0}", UIcontrol.Progress * 100).PadLeft(3) + " %";
                         observer.OnNext(UIcontrol);
                         return stAboFlash;
                     });
@@ -1295,7 +1282,7 @@ internal partial class BleServiceShiny : IBleServiceShiny
                 // After flashing, the control units are rescanned. The handler waits up to 20 s
                 // for a state of "connected" or "online". A timeout ends in the catch block.
                 await this.ScanForControlUnits().WaitAsync(CancelAllToken).ConfigureAwait(false);
-                var state = await LocalAbo.TakeUntil((stAboScan) =>
+                await LocalAbo.TakeUntil((stAboScan) =>
                 {
                     return stAboScan.ConnectionState.Equals("connected", StringComparison.CurrentCultureIgnoreCase) || stAboScan.ConnectionState.Equals("online", StringComparison.CurrentCultureIgnoreCase);
                 }).ToTask().WaitAsync(TimeSpan.FromSeconds(20), CancelAllToken);
@@ -1426,7 +1413,7 @@ internal partial class BleServiceShiny : IBleServiceShiny
                 }
                 else
                 {
-                    this.m_LEDCharacteristicSubscription?.Dispose(); ;
+                    this.m_LEDCharacteristicSubscription?.Dispose();
                     this.m_LEDCharacteristicSubscription = null;
                 }
             }
@@ -1486,7 +1473,6 @@ internal partial class BleServiceShiny : IBleServiceShiny
                         if (bleCharacteristicResult != null && bleCharacteristicResult.Data.Length > 0)
                         {
                             m_FlasherEventCache += Encoding.Default.GetString(bleCharacteristicResult.Data).Trim('\0', '\u0004').Trim();
-                            var lengthBeforeSplit = bleCharacteristicResult.Data.Length;
                             var bytesRecieved = bleCharacteristicResult.Data;
 
                             // A chunk whose last byte is 0x04 is only appended to the cache, without
@@ -1531,7 +1517,7 @@ internal partial class BleServiceShiny : IBleServiceShiny
     /// </summary>
     public IObservable<string> SetNotifyBTdebug(int timing = 2000)
     {
-        var observable = InstancePeripheral.NotifyCharacteristic(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_DEBUG_CHARACTERISTIC, true)
+        return InstancePeripheral.NotifyCharacteristic(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.STATESERVICE_DEBUG_CHARACTERISTIC, true)
                         .Select((bleCharacteristicResult) =>
                     {
                         string strOutput = String.Empty;
@@ -1541,7 +1527,6 @@ internal partial class BleServiceShiny : IBleServiceShiny
                         }
                         return strOutput;
                     });
-        return observable;
     }
     public async Task SetNotifyCommand(bool bOn)
     {
@@ -1695,8 +1680,7 @@ internal partial class BleServiceShiny : IBleServiceShiny
                 ReplaySubject<string> State = new(1);
                 void ResponseSubscribeHandler(BleCharacteristicResult bleCharacteristicResult)
                 {
-                    string strCharacteristic = Encoding.Default.GetString(bleCharacteristicResult.Data);
-                    State.OnNext(strCharacteristic);
+                    State.OnNext(Encoding.Default.GetString(bleCharacteristicResult.Data));
                 }
                 // The state notification is subscribed before the length is written, so the MTU
                 // reply cannot be missed.
@@ -1777,9 +1761,9 @@ internal partial class BleServiceShiny : IBleServiceShiny
                     // counters reset below.
                     if (s32BytesWritten < (au8FileData.Length))
                     {
-                        if ((au8FileData.Length - s32BytesWritten) >= s32NegotiatedHandshake!)
+                        if ((au8FileData.Length - s32BytesWritten) >= s32NegotiatedHandshake)
                         {
-                            s32HandshakeSize = s32NegotiatedHandshake!;
+                            s32HandshakeSize = s32NegotiatedHandshake;
                         }
                         else
                         {
@@ -1792,9 +1776,9 @@ internal partial class BleServiceShiny : IBleServiceShiny
                     s32HandShakeBytesWritten = 0;
                     while (s32HandShakeBytesWritten < s32HandshakeSize && !CancelAllToken.IsCancellationRequested)
                     {
-                        if ((s32HandshakeSize - s32HandShakeBytesWritten) >= s16NegotiatedMTU!)
+                        if ((s32HandshakeSize - s32HandShakeBytesWritten) >= s16NegotiatedMTU)
                         {
-                            s32TempDataSize = (int)s16NegotiatedMTU!;
+                            s32TempDataSize = s16NegotiatedMTU;
                         }
                         else
                         {
@@ -1817,9 +1801,8 @@ internal partial class BleServiceShiny : IBleServiceShiny
                         s32Offset += s32TempDataSize;
                         s32BytesWritten += s32TempDataSize;
                         s32HandShakeBytesWritten += s32TempDataSize;
-                        Double dTemp = (double)s32BytesWritten / (double)au8FileData.Length;
                         CancelAllToken.ThrowIfCancellationRequested();
-                        observer.OnNext(dTemp);
+                        observer.OnNext((double)s32BytesWritten / au8FileData.Length);
                         debugcount++;
                     }
                 }; //end of local function WriteDataLoop
@@ -1893,10 +1876,9 @@ internal partial class BleServiceShiny : IBleServiceShiny
             {
 
 
-                var notifyTemp = this.InstancePeripheral.NotifyCharacteristic(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.CUSTOM_CAN_MESSAGE_CHARACTERISTIC_UUID, true);
                 // The response listener is subscribed before the request is written, so a fast
                 // reply is not lost. Only a reply for msg.RxAddr is taken, and only the first one.
-                sub = notifyTemp
+                sub = this.InstancePeripheral.NotifyCharacteristic(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.CUSTOM_CAN_MESSAGE_CHARACTERISTIC_UUID, true)
                     .Where((bleCharacteristicResult => bleCharacteristicResult.Data.Length > 3))
                     .Select(bleCharacteristicResult =>
                     {
@@ -1976,20 +1958,15 @@ internal partial class BleServiceShiny : IBleServiceShiny
 
         // Each subscription to the returned observable opens its own notification. The
         // registration write happens once, when this method is called.
-        var observable = this.InstancePeripheral.NotifyCharacteristic(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.CUSTOM_CAN_MESSAGE_CHARACTERISTIC_UUID, true)
+        return this.InstancePeripheral.NotifyCharacteristic(FlasherUuids.STATESERVICE_BLE_SERVICE_UUID, FlasherUuids.CUSTOM_CAN_MESSAGE_CHARACTERISTIC_UUID, true)
             .Where((bleCharacteristicResult) => bleCharacteristicResult.Data.Length > 3)
-                    .Select((bleCharacteristicResult) =>
-                    {
-                        string strMsgResult = Encoding.Default.GetString(bleCharacteristicResult.Data).Trim('\0').Trim();
-                        return strMsgResult;
-                    })
+                    .Select((bleCharacteristicResult) => Encoding.Default.GetString(bleCharacteristicResult.Data).Trim('\0').Trim())
                     .Where((x) => (!x.Contains("txadr")))
                     .Select((strMsgResult) =>
                     {
                         return JsonSerializer.Deserialize<FlasherCustomCanMessageResponse>(strMsgResult);
                     })
                     .Where((msg)=>msg.RxAddr == rxadr);
-        return observable;
     }
     /// <summary>
     /// This matches each run of digits. The MTU reply handler needs exactly two such runs.
