@@ -126,7 +126,6 @@ class DiagnosticDataService(IDatabaseService DatabaseService, IBleServiceShiny b
                     FullSupportedIDList = SupportedSaeParameters.Concat(SpecificSupportedIDList).ToList();
 
                     await m_databaseService.SaveObject(m_vehicleConfig.VIN + nameof(FullSupportedIDList) + m_vehicleConfig.AppDatalogTableHash, FullSupportedIDList);
-                    SupportedSaeParameters = null;
                 }
                 
                 // With nothing supported, the visible lists keep their earlier contents and no
@@ -218,7 +217,7 @@ class DiagnosticDataService(IDatabaseService DatabaseService, IBleServiceShiny b
 
                         // update progress bar
                         var progress = (double)(i) / SpecificDatalogItems.Count();
-                        UIControl.ProgressStr = string.Format(string.Format("{0:0.0}", progress * 100).PadLeft(3)) + " %";
+                        UIControl.ProgressStr = string.Format("{0:0.0}", progress * 100).PadLeft(3) + " %";
                         UIControl.Progress = progress;
                         UIControl.ProgressBarVisble = true;
                         observer.OnNext(UIControl);
@@ -296,7 +295,7 @@ class DiagnosticDataService(IDatabaseService DatabaseService, IBleServiceShiny b
         for (int i = 0; i <= 31; i++)
         {
             bitmask = (uint)(1 << (31 - i));
-            if ((uint)(list1 & bitmask) == bitmask)
+            if ((list1 & bitmask) == bitmask)
                 bitlist.Add(true);
             else
                 bitlist.Add(false);
@@ -305,7 +304,7 @@ class DiagnosticDataService(IDatabaseService DatabaseService, IBleServiceShiny b
         for (int i = 0; i <= 31; i++)
         {
             bitmask = (uint)(1 << (31 - i));
-            if ((uint)(list2 & bitmask) == bitmask)
+            if ((list2 & bitmask) == bitmask)
                 bitlist.Add(true);
             else
                 bitlist.Add(false);
@@ -314,7 +313,7 @@ class DiagnosticDataService(IDatabaseService DatabaseService, IBleServiceShiny b
         for (int i = 0; i <= 31; i++)
         {
             bitmask = (uint)(1 << (31 - i));
-            if ((uint)(list3 & bitmask) == bitmask)
+            if ((list3 & bitmask) == bitmask)
                 bitlist.Add(true);
             else
                 bitlist.Add(false);
@@ -323,7 +322,7 @@ class DiagnosticDataService(IDatabaseService DatabaseService, IBleServiceShiny b
         for (int i = 0; i <= 31; i++)
         {
             bitmask = (uint)(1 << (31 - i));
-            if ((uint)(list4 & bitmask) == bitmask)
+            if ((list4 & bitmask) == bitmask)
                 bitlist.Add(true);
             else
                 bitlist.Add(false);
@@ -331,11 +330,10 @@ class DiagnosticDataService(IDatabaseService DatabaseService, IBleServiceShiny b
 
         // DSI holds the SAE PID number here, hence the minus one; a DSI of 0 or above 128 would
         // index outside bitlist and throw.
-        var SupportedSaeParameters = allDiagnosticItems!.ToList().Where(x => x.Ecu_type == "SAE_STD")
-                                                                 .Where(x => bitlist[x.DSI - 1] == true)
-                                                                 .Select(x => x.ID)
-                                                                 .ToList();
-        return SupportedSaeParameters;
+        return allDiagnosticItems!.ToList().Where(x => x.Ecu_type == "SAE_STD")
+                                           .Where(x => bitlist[x.DSI - 1] == true)
+                                           .Select(x => x.ID)
+                                           .ToList();
     }
 
     private void GetUnitFormat()
@@ -453,8 +451,7 @@ class DiagnosticDataService(IDatabaseService DatabaseService, IBleServiceShiny b
                 // no match Enum_text becomes null.
                 if (item.Data_text.Contains('#'))
                 {
-                    var text = item.Data_text.Split('#').ToList().Find(x => x.Contains("0x" + item.Raw_value.ToString("X2")))?.Replace("0x" + (item.Raw_value).ToString("X2"), "").Trim();
-                    item.Enum_text = text;
+                    item.Enum_text = item.Data_text.Split('#').ToList().Find(x => x.Contains("0x" + item.Raw_value.ToString("X2")))?.Replace("0x" + item.Raw_value.ToString("X2"), "").Trim();
                 }
 
                 item.Value = item.Raw_value;
@@ -603,7 +600,7 @@ class DiagnosticDataService(IDatabaseService DatabaseService, IBleServiceShiny b
                 for (int i = 0; i <= 31; i++)
                 {
                     bitmask = (uint)(1 << (31 - i));
-                    if ((uint)(list1 & bitmask) == bitmask)
+                    if ((list1 & bitmask) == bitmask)
                         bitlist.Add(true);
                     else
                         bitlist.Add(false);
@@ -612,7 +609,7 @@ class DiagnosticDataService(IDatabaseService DatabaseService, IBleServiceShiny b
                 for (int i = 0; i <= 31; i++)
                 {
                     bitmask = (uint)(1 << (31 - i));
-                    if ((uint)(list2 & bitmask) == bitmask)
+                    if ((list2 & bitmask) == bitmask)
                         bitlist.Add(true);
                     else
                         bitlist.Add(false);
@@ -621,7 +618,7 @@ class DiagnosticDataService(IDatabaseService DatabaseService, IBleServiceShiny b
                 for (int i = 0; i <= 31; i++)
                 {
                     bitmask = (uint)(1 << (31 - i));
-                    if ((uint)(list3 & bitmask) == bitmask)
+                    if ((list3 & bitmask) == bitmask)
                         bitlist.Add(true);
                     else
                         bitlist.Add(false);
@@ -630,7 +627,7 @@ class DiagnosticDataService(IDatabaseService DatabaseService, IBleServiceShiny b
                 for (int i = 0; i <= 31; i++)
                 {
                     bitmask = (uint)(1 << (31 - i));
-                    if ((uint)(list4 & bitmask) == bitmask)
+                    if ((list4 & bitmask) == bitmask)
                         bitlist.Add(true);
                     else
                         bitlist.Add(false);
