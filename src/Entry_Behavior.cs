@@ -35,9 +35,9 @@ public class Entry_Behavior : Behavior<Entry>
     private async void Entry_TextChanged(object? sender, TextChangedEventArgs e)
     {
         // Green then red run one after the other, each 250 ms by default, so the text ends red,
-        // not in its earlier color. The result flags are not read.
-        var GreenYN = await ((Entry)sender!).TextColorTo(Colors.Green);
-        var RedYN = await ((Entry)sender!).TextColorTo(Colors.Red);
+        // not in its earlier color.
+        await ((Entry)sender!).TextColorTo(Colors.Green);
+        await ((Entry)sender!).TextColorTo(Colors.Red);
     }
 }
 

@@ -29,8 +29,8 @@ public class SearchBar_Behavior : Behavior<SearchBar>
     {
         // Awaited in order: the red fade starts only after the green one ends, and the search bar
         // text stays red afterwards.
-        var GreenYN = await ((SearchBar)sender!).TextColorTo(Colors.Green);
-        var RedYN = await ((SearchBar)sender!).TextColorTo(Colors.Red);
+        await ((SearchBar)sender!).TextColorTo(Colors.Green);
+        await ((SearchBar)sender!).TextColorTo(Colors.Red);
     }
 }
 

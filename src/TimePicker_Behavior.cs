@@ -50,8 +50,8 @@ public class TimePicker_Behavior : Behavior<TimePicker>
 
         // Green first, then red, each awaited in turn; the picker text ends red after roughly 500
         // ms at default length.
-        var GreenYN = await ((TimePicker)sender!).TextColorTo(Colors.Green);
-        var RedYN = await ((TimePicker)sender!).TextColorTo(Colors.Red);
+        await ((TimePicker)sender!).TextColorTo(Colors.Green);
+        await ((TimePicker)sender!).TextColorTo(Colors.Red);
     }
 }
 

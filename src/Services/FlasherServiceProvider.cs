@@ -52,10 +52,9 @@ public static class FlasherServiceProvider
     }
 
     /// <summary>
-    /// The initializer sets Information, then the object initializer overrides it, so the effective
-    /// starting level is Debug.
+    /// The starting level is Debug.
     /// </summary>
-    private static LoggingLevelSwitch SeriLogLoggingLevelSwitch = new(LogEventLevel.Information) { MinimumLevel = LogEventLevel.Debug };
+    private static LoggingLevelSwitch SeriLogLoggingLevelSwitch = new(LogEventLevel.Debug);
 
     /// <summary>
     /// The change is posted to the main thread, so log calls made right after this returns may

@@ -97,22 +97,17 @@ internal class DatabaseService : IDatabaseService
         Log.Information("Get Object from Database: " + lookupKey);
 
         var databaseObject = await Database.FindAsync<DatabaseObject>(lookupKey);
-        object? returnObject = new();
 
         if (databaseObject is not null)
         {
             Log.Debug("object does exist");
-            returnObject = JsonSerializer.Deserialize(databaseObject.Value, type);
+            return JsonSerializer.Deserialize(databaseObject.Value, type);
         }
         else
         {
             Log.Debug("object does NOT exist");
-            // Returns null when the key is missing; the placeholder object above is never
-            // returned.
             return null;
         }
-
-        return returnObject;
     }
 
     public async Task DbgDeleteAll()

@@ -70,12 +70,9 @@ internal class ErrorHandler : IErrorHandler
             else
             if (error is ErrorResponseType serverresponseerror)
             {
-                if (serverresponseerror is ErrorResponseType)
-                {
-                    Log.Error("Error response: " + serverresponseerror.ErrorMessage);
-                    if (usernotification)
-                        ErrorMessageEventSubject.OnNext(new ErrorMessageType { ErrorText = "Server Response Error", ErrorMessage = serverresponseerror.ErrorIdentifier + " " + serverresponseerror.ErrorMessage });
-                }
+                Log.Error("Error response: " + serverresponseerror.ErrorMessage);
+                if (usernotification)
+                    ErrorMessageEventSubject.OnNext(new ErrorMessageType { ErrorText = "Server Response Error", ErrorMessage = serverresponseerror.ErrorIdentifier + " " + serverresponseerror.ErrorMessage });
             }
             else
             if (error is FirmwareDownloadResponseType firmwareDownloadResponse)
