@@ -10,7 +10,7 @@ using WelvaNia.Models.Flasher;
 
 namespace FlasherApp.Tests;
 
-/// <summary>Finding and connecting to a flasher, and the commands on the link (issue 6).</summary>
+/// <summary>Finding and connecting to a flasher, and the commands on the link.</summary>
 public class ConnectionTests
 {
     [Fact]

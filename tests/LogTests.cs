@@ -11,7 +11,7 @@ using WelvaNia.Services.Internal;
 
 namespace FlasherApp.Tests;
 
-/// <summary>Issue 10: log files and the debug console.</summary>
+/// <summary>Log files and the debug console.</summary>
 public class LogTests
 {
     private static string TodaysLogFile(AppSession session) => Path.Combine(session.DataFolder, $"WelvaNia{DateTime.Now:yyyyMMdd}.log");

@@ -18,7 +18,7 @@ using PermissionStatus = essentials::Microsoft.Maui.ApplicationModel.PermissionS
 
 namespace FlasherApp.Tests;
 
-/// <summary>The UI helpers, device services, errors and the app's lifecycle (issue 11).</summary>
+/// <summary>The UI helpers, device services, errors and the app's lifecycle.</summary>
 public class PlatformTests
 {
     const string Flash = "TextColorTo";

@@ -10,7 +10,7 @@ using Unit = System.Reactive.Unit;
 
 namespace FlasherApp.Tests;
 
-/// <summary>Issue 7: the vehicle, its fault codes and the backend's services.</summary>
+/// <summary>The vehicle, its fault codes and the backend's services.</summary>
 public class VehicleTests
 {
     private const string Vin = "SIMVIN0FLASHER001";
