@@ -230,6 +230,9 @@ public class VehicleTests
     {
         await using var session = await ConnectedAsync();
         var backend = session.Backend!;
+        // The flasher's two stored events go to the backend after the connect: wait for them, so
+        // that neither the refusal nor the stopped backend meets their uploads.
+        await AppSession.Until(() => FlasherSimulation.Get("CS1001").RemovedEvents.Count == 2);
         var stored = backend.GetCustomerData("CS1001")!.ToJsonString();
 
         backend.SimulateKeyMismatch = true;
